@@ -99,8 +99,8 @@ namespace Galmeza.Connector.SDK.Test.Local
             // outcome and 2 the failed outcome. Any other status maps to null and throws below.
             var outcomeInterfaceType = outcomeStatus switch
             {
-                ActionStatus.FAILED => outcomeType.GenericTypeArguments[2],
-                ActionStatus.COMPLETED => outcomeType.GenericTypeArguments[1],
+                ActionStatus.Failed => outcomeType.GenericTypeArguments[2],
+                ActionStatus.Successful => outcomeType.GenericTypeArguments[1],
                 _ => null,
             };
 

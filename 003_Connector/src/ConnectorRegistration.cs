@@ -23,16 +23,20 @@ public class ConnectorRegistration : IConnectorRegistration<ConnectorRegistratio
     /// <inheritdoc />
     public void RegisterServiceDefinitions(IServiceCollection serviceCollection)
     {
-        // Register the cache writer service with its options (all its dependencies will be resolved also)
-        serviceCollection.AddService<AppV1CacheWriterService, AppV1CacheWriterServiceDefinition>();
+        // Register the cache writer and action processor services with their options (all their dependencies will be resolved also)
+        serviceCollection.AddSingleton<IConnectorServiceDefinition, AppV1CacheWriterServiceDefinition>();
+        serviceCollection.AddSingleton<IConnectorServiceDefinition, AppV1ActionProcessorServiceDefinition>();
     }
     
     public void ConfigureConnectorApiClient(IServiceCollection serviceCollection, IHostConnectionContext hostConnectionContext)
     {
         // Every typed ApiClient request passes through ApiKeyAuthHandler, so auth headers and the
         // query string are applied at send time rather than by each caller.
-        serviceCollection.AddHttpClient<ITargetSystemApiClient, ApiClient>()
-            .AddHttpMessageHandler(serviceProvider => new ApiKeyAuthHandler())
+        // The active connection's ApiKeyAuth gives the base address and the credentials.
+        serviceCollection.ResolveServices(hostConnectionContext.GetConnection());
+        serviceCollection.AddHttpClient<ITargetSystemApiClient, ApiClient>((serviceProvider, client) =>
+                client.BaseAddress = new Uri(serviceProvider.GetRequiredService<ApiKeyAuth>().BaseUrl))
+            .AddHttpMessageHandler(serviceProvider => new ApiKeyAuthHandler(serviceProvider.GetRequiredService<ApiKeyAuth>()))
             ;
     }
 
@@ -40,6 +44,6 @@ public class ConnectorRegistration : IConnectorRegistration<ConnectorRegistratio
     public void RegisterConnectionTestHandler(IServiceCollection serviceCollection)
     {
         // Lets the host run ConnectionTestHandler when a connection is checked.
-        serviceCollection.AddConnectionTestHandler<ConnectionTestHandler>();
+        serviceCollection.AddTransient<IConnectionTestHandler, ConnectionTestHandler>();
     }
 }

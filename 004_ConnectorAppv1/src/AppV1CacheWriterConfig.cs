@@ -11,7 +11,7 @@ namespace Connector.App.v1
     /// </summary>
     [Title("App V1 Cache Writer Configuration")]
     [Description("Configuration of the data object caches for the module.")]
-    public class AppV1CacheWriterConfig
+    public class AppV1CacheWriterConfig : ICacheWriterServiceConfig
     {
         /// <summary>
         /// Gets or sets the meal planning config.

@@ -45,7 +45,7 @@ public class LocalAppNetworkClient : IAppNetworkClient
         string subscriberUrl,
         DataObjectPath dataObjectPath,
         IEnumerable<SyncOperation> syncOperations,
-        OperationOrigin operationOrigin = OperationOrigin.Source,
+        OperationOrigin operationOrigin = OperationOrigin.PartnerApp,
         bool useNewtonsoft = false,
         CancellationToken cancellationToken = default)
     {
@@ -96,7 +96,7 @@ public class LocalAppNetworkClient : IAppNetworkClient
                     Keys = new[] { op.Key },
                     Error = new SyncItemError {
                         Code = (int)HttpStatusCode.Conflict, 
-                        Message = $"Exception Occurred while processing {UpdateOperation.Delete} Operation." ,
+                        Message = $"Exception Occurred while processing {Galmeza.Connector.SDK.Client.AppNetwork.UpdateOperation.Delete} Operation." ,
                         Details = new[] {
                             new SyncItemErrorDetail
                             {
@@ -214,15 +214,15 @@ public class LocalAppNetworkClient : IAppNetworkClient
         // message at its instance location.
         var failures = results.Details.Where(x => x.HasErrors);
         
-        var error = new UpdateActionErrorResponse
+        var error = new SyncedItemResponse
         {
             Status = ApiStatus.Failed.ToString(),
-            Operation = ApiOperation.ActionCloseout.ToString(),
-            Error = new Error
+            Operation = ApiOperation.UpdateAction.ToString(),
+            Error = new SyncItemError
             {
                 Code = (int)HttpStatusCode.BadRequest,
                 Message = $"A bad request was received.",
-                Details = failures.Select(e => new ErrorDetail
+                Details = failures.Select(e => new SyncItemErrorDetail
                 {
                     Message = e.Errors!.First().Value,
                     Target = e.InstanceLocation.ToString()

@@ -1,47 +1,39 @@
-using System.Net.Http.Headers;
-using Galmeza.Connector.SDK.Action;
+using Connector.Connections;
 
 namespace Connector.Client;
 
 /// <summary>
-/// Adds credentials to every outgoing request, using the current connection registration.
+/// Adds the credentials of the active API-key connection to every outgoing request.
 /// </summary>
 public class ApiKeyAuthHandler : DelegatingHandler
 {
+    private readonly ApiKeyAuth _apiKeyAuth;
+
+    public ApiKeyAuthHandler(ApiKeyAuth apiKeyAuth)
+    {
+        _apiKeyAuth = apiKeyAuth;
+    }
+
     protected override async Task<HttpResponseMessage> SendAsync(
         HttpRequestMessage request, CancellationToken cancellationToken)
     {
-        var hostConnectionContext = ActionContext.HostConnectionContext;
-        var pelnerixEntityDefinition = ActionContext.GetService<PelnerixEntityDefinition>();
-        var connectionRegistration = pelnerixEntityDefinition.ConnectionRegistration;
+        request.Headers.Add("X-Galmeza-Api-Key", _apiKeyAuth.ApiKey);
 
-        // Only bearer-token connections get headers and query parameters; any other auth type is
-        // sent unchanged.
-        if (connectionRegistration is { ConnectorAuthenticationDetails: BearerTokenAuthenticationDetails { Token : not null } auth })
+        // The key and username travel in the query as well as the header; values are inserted
+        // without URL encoding.
+        var queryString = $"username={_apiKeyAuth.Username}&apiKey={_apiKeyAuth.ApiKey}";
+
+        if (request.RequestUri != null)
         {
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", auth.Token);
-            request.Headers.Add("X-Galmeza-Api-Key", connectionRegistration.Properties["ApiKey"]);
-
-            // The key and username travel in the query as well as the header; values are inserted
-            // without URL encoding.
-            var queryString = $"username={connectionRegistration.Properties["Username"]}&apiKey={connectionRegistration.Properties["ApiKey"]}";
-
-            
-            if (request.RequestUri != null)
-            {
-                // Setting Query replaces any existing query string, so callers cannot add their
-                // own parameters.
-                var builder = new UriBuilder(request.RequestUri)
-                {
-                    Query = queryString
-                };
-                request.RequestUri = builder.Uri;
-            }
-            else
-            {
-                // Without a URI the query cannot be attached, so the request is stopped here.
-                throw new InvalidOperationException("Request URI is null.");
-            }
+            // The parameters are added to any query the caller set, such as get-by-day's hash.
+            var builder = new UriBuilder(request.RequestUri);
+            builder.Query = string.IsNullOrEmpty(builder.Query) ? queryString : $"{builder.Query.TrimStart('?')}&{queryString}";
+            request.RequestUri = builder.Uri;
+        }
+        else
+        {
+            // Without a URI the query cannot be attached, so the request is stopped here.
+            throw new InvalidOperationException("Request URI is null.");
         }
         return await base.SendAsync(request, cancellationToken);
     }

@@ -19,7 +19,8 @@ public class ApiKeyAuth : IApiKeyAuth
     public string Username { get; init; }
 
     /// <summary>
-    /// Relative request paths such as "mealplanner/generate" resolve against this base.
+    /// Relative request paths such as "mealplanner/generate" resolve against this base. The
+    /// connection's configuration may set it ("baseUrl"); the public API is the default.
     /// </summary>
-    public string BaseUrl => "https://api.spoonacular.com/food/";
+    public string BaseUrl { get; init; } = "https://api.spoonacular.com/food/";
 }

@@ -1,5 +1,4 @@
 using Connector.Client;
-using Galmeza.Connector.SDK.Action;
 using Galmeza.Connector.SDK.Client.ConnectionDefinitions;
 using Galmeza.Connector.SDK.Client.Testing;
 
@@ -10,22 +9,32 @@ namespace Connector.Connections;
 /// </summary>
 public class ConnectionTestHandler : IConnectionTestHandler
 {
+    private readonly ITargetSystemApiClient _apiClient;
+
+    public ConnectionTestHandler(ITargetSystemApiClient apiClient)
+    {
+        _apiClient = apiClient;
+    }
+
     /// <inheritdoc />
     public async Task<TestConnectionResult> TestConnection()
     {
-        var apiClient = ActionContext.GetService<ITargetSystemApiClient>();
-
         try
         {
             // Execute a connection test on the target system of your connector
-            await apiClient.TestConnection();
-            return TestConnectionResult.Success("Connection test successful.");
+            await _apiClient.TestConnection();
+            return new TestConnectionResult { Success = true, StatusCode = 200, Message = "Connection test successful." };
         }
         catch (Exception e)
         {
             // Any failure, including a non-success status from EnsureSuccessStatusCode, becomes a
             // failed test instead of an exception.
-            return TestConnectionResult.Failure(e).WithErrorMessage("Could not connect to your target system.");
+            return new TestConnectionResult
+            {
+                Success = false,
+                StatusCode = (int?)(e as HttpRequestException)?.StatusCode ?? 0,
+                Message = "Could not connect to your target system."
+            };
         }
     }
 }

@@ -24,7 +24,7 @@ public class TemplatesResponse<T>
     public IEnumerable<T> Templates { get; init; } = Array.Empty<T>();
 }
 
-public class MealPlanningDataReader(ILogger<MealPlanningDataReader> logger, ApiClient apiClient) : TypedAsyncDataReaderBase<MealPlanningDataObject>
+public class MealPlanningDataReader(ILogger<MealPlanningDataReader> logger, ITargetSystemApiClient apiClient) : TypedAsyncDataReaderBase<MealPlanningDataObject>
 {
     public override async IAsyncEnumerable<MealPlanningDataObject> GetTypedDataAsync(
         DataObjectCacheWriteArguments dataObjectRunArguments,

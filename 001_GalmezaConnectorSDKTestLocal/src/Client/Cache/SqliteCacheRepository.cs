@@ -333,7 +333,7 @@ public class SqliteCacheRepository : ICacheRepository
             });
         return new CacheRepositoryResponse<Guid>
         {
-            Operation = Query.UpdateOperation.Create.ToString(),
+            Operation = Query.UpdateOperation.Insert.ToString(),
             StatusCode = 200,
             Successful = true,
             Data = id

@@ -15,7 +15,7 @@ namespace Galmeza.Connector.SDK.Test.Local.Client.Metadata
         /// <summary>
         /// Reading this property always throws, so only DefaultKeyResolver may be consulted.
         /// </summary>
-        public Dictionary<string, Func<object, (string dataPath, string[] keys)>> ResolversForDataPath => throw new NotImplementedException();
+        public Dictionary<string, Func<object, (string resourceId, string[] path)>> ResolversForDataPath => throw new NotImplementedException();
 
         public ChangeDetectorResolverOptionsForTest(DataObjectKey dataObjectKey)
         {

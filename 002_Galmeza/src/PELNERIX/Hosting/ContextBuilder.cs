@@ -17,10 +17,9 @@ using Galmeza.Connector.SDK.CacheWriter;
 using Galmeza.Connector.SDK.Client.ConnectivityApi;
 using Galmeza.Connector.SDK.Hosting;
 using Galmeza.Connector.SDK.Hosting.Configuration;
-using Galmeza.Connector.SDK.Options;
 using Galmeza.Connector.SDK.TokenStorage;
-using SystemConfig = Galmeza.Connector.SDK.Client.PortalApi.Model.SystemConfig; 
-using System = Galmeza.Connector.SDK.Client.PortalApi.Model.System; 
+using SystemConfig = PELNERIX.Hosting.SystemConfig; 
+using System = PELNERIX.Hosting.System; 
 
 namespace PELNERIX.Hosting;
 

@@ -28,6 +28,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Galmeza.Connector.SDK;
 using Galmeza.Connector.SDK.Abstraction.Hosting;
 using Galmeza.Connector.SDK.Client.ConnectivityApi;
 using Galmeza.Connector.SDK.Client.FileApi;

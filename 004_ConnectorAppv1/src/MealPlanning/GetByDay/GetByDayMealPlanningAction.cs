@@ -8,8 +8,8 @@ namespace Connector.App.v1.MealPlanning.GetByDay;
 /// minutes each.
 /// </summary>
 [Description("Retrieves the meal plan for a specific day for a given user.")]
-[EnableRealTimeActionProcessing(realTimeActionProcessingEnabled: false, maxConcurrentActions: 5, maxMinutesPerAction: 10)]
-public class GetByDayMealPlanningAction: IStandardAction<GetByDayMealPlanningActionInput, GetByDayMealPlanningActionOutput>
+[EnableRealTimeActionProcessing(deregister: true, parallelLimit: 5, dividerLimit: 10)]
+public class GetByDayMealPlanningAction: IAction<GetByDayMealPlanningActionInput, GetByDayMealPlanningActionOutput, StandardActionFailure>
 {
     public bool CreateRtap => true;
     /// <summary>

@@ -9,6 +9,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Galmeza.Connector.SDK;
 using Galmeza.Connector.SDK.Action;
 using Galmeza.Connector.SDK.CacheWriter;
 using Galmeza.Connector.SDK.Client;
@@ -18,10 +19,10 @@ namespace Connector.App.v1.MealPlanning.GetByDay;
 /// Handles the queued get-by-day action: fetches one day's meal plan and returns it together with a
 /// single cache upsert for that date.
 /// </summary>
-public class GetByDayMealPlanningHandler(ILogger<GetByDayMealPlanningHandler> logger, ApiClient apiClient) : IActionHandler<GetByDayMealPlanningAction>
+public class GetByDayMealPlanningHandler(ILogger<GetByDayMealPlanningHandler> logger, ITargetSystemApiClient apiClient) : IActionHandler<GetByDayMealPlanningAction>
 {
     private readonly ILogger<GetByDayMealPlanningHandler> _logger = logger;
-    private readonly ApiClient _apiClient = apiClient;
+    private readonly ITargetSystemApiClient _apiClient = apiClient;
 
     public async Task<ActionHandlerOutcome> HandleQueuedActionAsync(ActionInstance actionInstance, CancellationToken cancellationToken)
     {
@@ -74,7 +75,7 @@ public class GetByDayMealPlanningHandler(ILogger<GetByDayMealPlanningHandler> lo
             // the same day replaces the earlier cache entry instead of adding one.
             var key = keyResolver.BuildKeyResolver()(response.Data);
            
-            operations.Add(SyncOperation.CreateSyncOperation(AppNetwork.UpdateOperation.Upsert.ToString(), key.keyName, key.keyValues, response.Data));
+            operations.Add(SyncOperation.CreateSyncOperation(Galmeza.Connector.SDK.Client.AppNetwork.UpdateOperation.Upsert.ToString(), key.urlPart, key.keyParts, response.Data));
 
                    var resultList = new List<CacheSyncCollection>
             {
@@ -86,6 +87,19 @@ public class GetByDayMealPlanningHandler(ILogger<GetByDayMealPlanningHandler> lo
             };
 
             return ActionHandlerOutcome.Successful(response.Data, resultList);
+        }
+        catch (ApiException exception)
+        {
+            // ApiClient throws on any status other than 200, so a refused request ends here; its
+            // status code becomes the failure code.
+            return ActionHandlerOutcome.Failed(new StandardActionFailure
+            {
+                Code = exception.StatusCode.ToString(),
+                Errors =
+                    [
+                        new Error { Source = [nameof(GetByDayMealPlanningHandler)], Text = "Request to target system failed" }
+                    ]
+                });
         }
         catch (HttpRequestException exception)
         {

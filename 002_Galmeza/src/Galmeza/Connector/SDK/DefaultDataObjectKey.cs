@@ -1,3 +1,4 @@
+using Galmeza.Connector.SDK.CacheWriter;
 namespace Galmeza.Connector.SDK;
 
 /// <summary>

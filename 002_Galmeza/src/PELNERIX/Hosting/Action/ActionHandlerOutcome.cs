@@ -1,4 +1,4 @@
-using System.Text.Json.Serialization;
+using global::System.Text.Json.Serialization;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -17,28 +17,28 @@ public class ActionHandlerOutcome
     /// <summary>
     /// Represents the type of outcome of an action handlers execution.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [global::System.Text.Json.Serialization.JsonIgnore]
     [Newtonsoft.Json.JsonIgnore]
     public ActionHandlerOutcomeType Type { get; }
     
     /// <summary>
     /// Represents the status of  action handlers execution.
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("status")]
+    [global::System.Text.Json.Serialization.JsonPropertyName("status")]
     [JsonProperty("status")]
     public string Status => Type.ToString();
 
     /// <summary>
     /// Any useful data that will be returned to caller from App Network
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("data")]
+    [global::System.Text.Json.Serialization.JsonPropertyName("data")]
     [JsonProperty("data")]
     public object Data { get; }
     
     /// <summary>
     /// Any changes that resulted in a cache change that you want to propagate back to downstream systems will be placed here and is organized per collection name.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [global::System.Text.Json.Serialization.JsonIgnore]
     [Newtonsoft.Json.JsonIgnore]
     [Obsolete]
     public IDictionary<string, SyncOperation[]> CacheChanges { get; }
@@ -49,7 +49,7 @@ public class ActionHandlerOutcome
     /// if you have a 1-to-N relationship between upstream change and destination The Sequence and Priority properties are to indicate the order in which to process the change collections. Keep in mind that
     /// rules such as background actions that run whenever there are unprocessed actions could be triggered while App Network is processing the changes.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [global::System.Text.Json.Serialization.JsonIgnore]
     [Newtonsoft.Json.JsonIgnore]
     public IEnumerable<CacheSyncCollection> CacheChangeCollections { get; }
 

@@ -2,11 +2,10 @@ using PELNERIX.Hosting.Action.WebHook;
 using PELNERIX.Hosting.CacheWriter;
 using PELNERIX.Hosting.Client.AppNetwork;
 using PELNERIX.Hosting.Client.AppNetwork.Models;
-using PELNERIX.Hosting.Common.InterSystem;
 using PELNERIX.Hosting.SystemInterface;
 using Microsoft.Extensions.Logging;
-using System.Net.Http.Json;
-using System.Text.Json;
+using global::System.Net.Http.Json;
+using global::System.Text.Json;
 using Galmeza.Connector.SDK.Abstraction.Hosting;
 
 namespace PELNERIX.Hosting.Action;
@@ -147,13 +146,13 @@ public class ActionHandlerService : IConnectorService
         {
             var dequeueResponse = await _appNetworkClient.GetNextActionInstance(actionPath, _hostContext.GetSubscriber().Id, _hostContext.GetServiceRunRequest().JobId, _cancellationToken).ConfigureAwait(false);
 
-            if (dequeueResponse.StatusCode == System.Net.HttpStatusCode.NoContent)
+            if (dequeueResponse.StatusCode == global::System.Net.HttpStatusCode.NoContent)
             {
                 // No content means the backlog is empty
                 break;
             }
 
-            if (dequeueResponse.StatusCode != System.Net.HttpStatusCode.OK)
+            if (dequeueResponse.StatusCode != global::System.Net.HttpStatusCode.OK)
             {
                 _logger.LogError("Non successful ({StatusCode}) response while trying to dequeue action: {Content}", dequeueResponse.StatusCode, await dequeueResponse.Content.ReadAsStringAsync(_cancellationToken).ConfigureAwait(false));
                 break;

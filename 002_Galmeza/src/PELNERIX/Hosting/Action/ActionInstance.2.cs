@@ -38,4 +38,12 @@ namespace PELNERIX.Hosting.Action
         /// <returns></returns>
         Task<ActionHandlerOutcome> HandleQueuedActionAsync(ActionInstance actionInstance, CancellationToken cancellationToken);
     }
+
+    /// <summary>
+    /// A handler for the action <typeparamref name="TAction"/>; the metadata extraction reads the
+    /// action's input, output and failure types from it.
+    /// </summary>
+    public interface IActionHandler<TAction> : IActionHandler
+    {
+    }
 }

@@ -1,8 +1,7 @@
 using PELNERIX.Hosting.Client.AppNetwork;
-using PELNERIX.Hosting.Client.AppNetwork.Exceptions;
 using PELNERIX.Hosting.Client.AppNetwork.Models;
 using PELNERIX.Hosting.Client.PortalApi;
-using PELNERIX.Hosting.Extensions;
+using static PELNERIX.Hosting.Extensions;
 using PELNERIX.Hosting.SystemInterface;
 using PELNERIX.Hosting.Telemetry;
 using Microsoft.ApplicationInsights;

@@ -40,7 +40,7 @@ public class SqliteChangeDetectorProviderOptions
         }
         
         StringBuilder stringBuilder = new StringBuilder();
-        using var md5 = System.Security.Cryptography.MD5.Create();
+        using var md5 = global::System.Security.Cryptography.MD5.Create();
         using (var stringWriter = new StringWriter(stringBuilder))
         using (var textWriter = new Newtonsoft.Json.JsonTextWriter(stringWriter))
         {

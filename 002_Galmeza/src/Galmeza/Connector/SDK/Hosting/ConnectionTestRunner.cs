@@ -9,8 +9,6 @@ using System.Threading.Tasks;
 using Galmeza.Connector.SDK.Abstraction.Hosting;
 using Galmeza.Connector.SDK.Abstraction.Telemetry;
 using Galmeza.Connector.SDK.Client.ConnectivityApi;
-using Galmeza.Connector.SDK.Client.ConnectivityApi.AccessTokenProvider;
-using Galmeza.Connector.SDK.Client.ConnectivityApi.Exceptions;
 using Galmeza.Connector.SDK.Client.ConnectivityApi.Models;
 using Galmeza.Connector.SDK.Client.Testing;
 using Galmeza.Connector.SDK.Hosting.Configuration;
@@ -159,7 +157,7 @@ public class ConnectionTestRunner : IConnectionTestRunner
 
             var result = new UpdateConnectionTestResult
             {
-                Result = connectionTestResult.Success ? TestResult.Success : TestResult.Fail,
+                Result = connectionTestResult.Success ? TestResult.Pass : TestResult.Fail,
                 Details = details
             };
 

@@ -13,7 +13,6 @@ using Galmeza.Connector.SDK.Abstraction.Hosting;
 using Galmeza.Connector.SDK.CacheWriter;
 using Microsoft.Data.Sqlite;
 using PELNERIX.Hosting.Action;
-using PELNERIX.Hosting.LoggingEvents;
 using Galmeza.Connector.SDK.Abstraction.Change;
 
 namespace Galmeza.Connector.SDK.Hosting;

@@ -218,8 +218,8 @@ public class ExtractionReportCreator
                 IsRequired = attribute.IsRequired,
                 IsSensitive = attribute.IsSensitive,
                 IsArray = typeStructure.isArray,
-                Type = typeStructure.typeString,
-                Attributes = typeStructure.typeString == "object" ? MineConnectionDefinitionsAttributes(ExtractAllProperties(typeStructure.Type)).ToArray() : null,
+                Type = typeStructure.typeCategory,
+                Attributes = typeStructure.typeCategory == "object" ? MineConnectionDefinitionsAttributes(ExtractAllProperties(typeStructure.elementType)).ToArray() : null,
                 Key = pi.Name.Camelize(),
                 Options = options.Count > 0 ? options.ToArray() : null
             });

@@ -10,7 +10,6 @@ using Galmeza.Connector.SDK.Action;
 using Galmeza.Connector.SDK.CacheWriter;
 using Galmeza.Connector.SDK.Hosting;
 using Galmeza.Connector.SDK.Hosting.Configuration;
-using Galmeza.Connector.SDK.LlmDescription;
 using Galmeza.Connector.SDK.Metadata.Actions;
 using Galmeza.Connector.SDK.Metadata.Connections;
 using Galmeza.Connector.SDK.Metadata.DataObjects;
@@ -253,7 +252,7 @@ public class MetadataCreator
 
             yield return new DataObjectMetadata()
             {
-                Name = schemaResult.Schema.GetTitle() ?? dataObjectDefinition.Type.TypeNameToSpaceSeparated("DataObject"),
+                Name = schemaResult.Schema.GetTitle() ?? dataObjectDefinition.Type.TypeNameToSpaceSeparated(new[] { "DataObject" }),
                 Key = dataObjectDefinition.Key,
                 Description = description,
                 Schema = schemaResult.Schema.ToJsonDocument(),
@@ -379,7 +378,7 @@ public class MetadataCreator
             {
                 _logger.LogError(
                     "Action key '{ActionKey}' is too long. Max length is {MaxLength}. Shorten the length of the 'actionUrlPart' parameter provided to the {MethodName} method on its action handler service definition.",
-                    actionHandler.ActionKey, MaxKeyLength, nameof(IConnectorSetupConfigurator.RegisterHandlerForDataObjectAction));
+                    actionHandler.ActionKey, MaxKeyLength, nameof(Abstraction.Hosting.IActionHandlerService.RegisterHandlerForDataObjectAction));
                 FoundErrors = true;
                 continue;
             }

@@ -1,5 +1,6 @@
 using PELNERIX.Hosting.Action;
 using PELNERIX.Hosting.CacheWriter;
+using PELNERIX.Hosting.Client.AppNetwork.Models;
 using PELNERIX.Hosting.SystemInterface;
 using Microsoft.Extensions.Options;
 using System;
@@ -316,6 +317,67 @@ public class AppNetworkClient : IAppNetworkClient
             Successful = response.IsSuccessStatusCode,
             Data = response.IsSuccessStatusCode
                 ? await response.Content.ReadFromJsonAsync<DataObject>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
+                : null,
+            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+        };
+    }
+
+    public async Task<WrappedHttpResponse<CreateChangeSessionResponse>> CreateChangeSession(
+        string subscriberUrlPart, string dataObjectPath,
+        CancellationToken cancellationToken = default)
+    {
+        var response = await _httpClient
+            .PostAsync($"appnetwork/subscribers/{subscriberUrlPart}/{dataObjectPath}/cache/sessions", null, cancellationToken)
+            .ConfigureAwait(false);
+
+        return new WrappedHttpResponse<CreateChangeSessionResponse>
+        {
+            StatusCode = (int)response.StatusCode,
+            Successful = response.IsSuccessStatusCode,
+            Data = response.IsSuccessStatusCode
+                ? await response.Content.ReadFromJsonAsync<CreateChangeSessionResponse>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
+                : null,
+            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+        };
+    }
+
+    /// <summary>
+    /// Closing the session answers with the cache entries that no posted change matched, that is
+    /// the records to delete.
+    /// </summary>
+    public async Task<WrappedHttpResponse<PaginatedResponse<JsonDocument>>> CloseChangeSession(
+        string subscriberUrlPart, string dataObjectPath, Guid sessionId,
+        CancellationToken cancellationToken = default)
+    {
+        var response = await _httpClient
+            .PostAsync($"appnetwork/subscribers/{subscriberUrlPart}/{dataObjectPath}/cache/sessions/{sessionId}/close", null, cancellationToken)
+            .ConfigureAwait(false);
+
+        return new WrappedHttpResponse<PaginatedResponse<JsonDocument>>
+        {
+            StatusCode = (int)response.StatusCode,
+            Successful = response.IsSuccessStatusCode,
+            Data = response.IsSuccessStatusCode
+                ? await response.Content.ReadFromJsonAsync<PaginatedResponse<JsonDocument>>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
+                : null,
+            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+        };
+    }
+
+    public async Task<WrappedHttpResponse<List<DetectedChange>>> PostChangesToSession(
+        string subscriberUrl, string dataObjectPath, Guid sessionId, IEnumerable<SessionChange> changes,
+        CancellationToken cancellationToken = default)
+    {
+        var response = await _httpClient
+            .PostAsJsonAsync($"appnetwork/subscribers/{subscriberUrl}/{dataObjectPath}/cache/sessions/{sessionId}/changes", changes, cancellationToken)
+            .ConfigureAwait(false);
+
+        return new WrappedHttpResponse<List<DetectedChange>>
+        {
+            StatusCode = (int)response.StatusCode,
+            Successful = response.IsSuccessStatusCode,
+            Data = response.IsSuccessStatusCode
+                ? await response.Content.ReadFromJsonAsync<List<DetectedChange>>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
                 : null,
             RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
         };

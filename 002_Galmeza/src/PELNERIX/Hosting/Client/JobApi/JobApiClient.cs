@@ -1,6 +1,6 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using System.Text.Json.Serialization;
+using global::System.Net.Http.Json;
+using global::System.Text.Json;
+using global::System.Text.Json.Serialization;
 using PELNERIX.Hosting.ServiceRun;
 using Microsoft.Extensions.Options;
 
@@ -37,8 +37,8 @@ public class JobApiClient: IJobApiClient
         return new WrappedHttpResponse<ServiceRunMessage>
         {
             StatusCode = (int)response.StatusCode,
-            Successful = response.IsSuccessStatusCode && response.StatusCode != System.Net.HttpStatusCode.NoContent,
-            Data = response.IsSuccessStatusCode && response.StatusCode != System.Net.HttpStatusCode.NoContent ? 
+            Successful = response.IsSuccessStatusCode && response.StatusCode != global::System.Net.HttpStatusCode.NoContent,
+            Data = response.IsSuccessStatusCode && response.StatusCode != global::System.Net.HttpStatusCode.NoContent ? 
                 await response.Content.ReadFromJsonAsync<ServiceRunMessage>(options, cancellationToken).ConfigureAwait(false) : null,
             RawContent = !response.IsSuccessStatusCode ? await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false) : null
         };

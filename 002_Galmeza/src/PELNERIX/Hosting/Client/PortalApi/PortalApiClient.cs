@@ -10,7 +10,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using SystemModel = PELNERIX.Hosting.Client.PortalApi.System;
+using SystemModel = PELNERIX.Hosting.System;
 
 namespace PELNERIX.Hosting.Client.PortalApi
 {
@@ -86,6 +86,39 @@ namespace PELNERIX.Hosting.Client.PortalApi
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<SystemConfig>(cancellationToken).ConfigureAwait(false) : null,
+                RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            };
+            return result;
+        }
+
+        /// <summary>
+        /// Looks the configuration up by the system's name and deserializes it into the caller's
+        /// type.
+        /// </summary>
+        public async Task<WrappedHttpResponse<T>> GetSystemConfiguration<T>(int subscriberId, string systemName, CancellationToken cancellationToken = default)
+        {
+            var response = await _httpClient.GetAsync($"api/Systems/Configuration?orgId={subscriberId}&systemName={Uri.EscapeDataString(systemName)}", cancellationToken).ConfigureAwait(false);
+            var result = new WrappedHttpResponse<T>()
+            {
+                StatusCode = (int)response.StatusCode,
+                Successful = response.IsSuccessStatusCode,
+                Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<T>(cancellationToken).ConfigureAwait(false) : default,
+                RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            };
+            return result;
+        }
+
+        /// <summary>
+        /// The same lookup, with the organisation given by its Guid key.
+        /// </summary>
+        public async Task<WrappedHttpResponse<T>> GetSystemConfiguration<T>(Guid subscriberKey, string systemName, CancellationToken cancellationToken = default)
+        {
+            var response = await _httpClient.GetAsync($"api/Systems/Configuration/bykey?orgKey={subscriberKey}&systemName={Uri.EscapeDataString(systemName)}", cancellationToken).ConfigureAwait(false);
+            var result = new WrappedHttpResponse<T>()
+            {
+                StatusCode = (int)response.StatusCode,
+                Successful = response.IsSuccessStatusCode,
+                Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<T>(cancellationToken).ConfigureAwait(false) : default,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
             return result;

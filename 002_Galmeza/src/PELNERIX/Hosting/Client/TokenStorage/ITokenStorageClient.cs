@@ -1,6 +1,9 @@
 using System.Threading;
 using System.Threading.Tasks;
 using PELNERIX.Hosting.Client.TokenStorage.Models;
+using AcquireLockRequest = Galmeza.Connector.SDK.Client.ConnectivityApi.Models.AcquireLockRequest;
+using AcquireLockResponse = Galmeza.Connector.SDK.Client.ConnectivityApi.Models.AcquireLockResponse;
+using TokenRequest = Galmeza.Connector.SDK.Client.ConnectivityApi.Models.TokenRequest;
 
 namespace PELNERIX.Hosting.Client.TokenStorage;
 
@@ -20,5 +23,5 @@ public interface ITokenStorageClient
     /// Release with the same system id and hash that were used to acquire the lock.
     /// </summary>
     Task<WrappedHttpResponse<ReleaseLockResponse>> ReleaseLock(int systemId, string hash, ReleaseLockRequest lockRequest, CancellationToken cancellationToken = default);
-    Task<WrappedHttpResponse<TokenStorageResponse>> PersistToken(int systemId, string hash, PersistTokenRequest persistRequest, CancellationToken cancellationToken = default);
+    Task<WrappedHttpResponse<TokenStorageResponse>> PersistToken(int systemId, string hash, TokenRequest persistRequest, CancellationToken cancellationToken = default);
 }

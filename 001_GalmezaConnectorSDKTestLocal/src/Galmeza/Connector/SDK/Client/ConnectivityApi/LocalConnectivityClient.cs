@@ -303,13 +303,13 @@ internal class LocalConnectivityClient : IConnectivityClient
             // "a" with secret "b" sends the base64 of "a:b", which is "YTpi".
             switch (oauth2Config.ClientAuthentication)
             {
-                case ClientAuthentication.POST:
+                case ClientAuthentication.ClientCredentialsInBody:
                     {
                         body.Add(new("client_id", clientId));
                         body.Add(new("client_secret", oauth2Config.ClientSecret));
                         break;
                     }
-                case ClientAuthentication.Basic:
+                case ClientAuthentication.BasicAuthHeader:
                 default:
                     {
                         var credentials = System.Convert.ToBase64String(Encoding.UTF8.GetBytes(clientId + ":" + oauth2Config.ClientSecret));

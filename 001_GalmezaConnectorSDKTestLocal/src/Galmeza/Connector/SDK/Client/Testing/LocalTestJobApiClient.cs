@@ -17,7 +17,7 @@ public class LocalTestJobApiClient : IJobApiClient
             {
                 ConnectionId = Guid.NewGuid(),
                 TestId = Guid.NewGuid(),
-                MessageType = MessageType.LocalTestingRun
+                MessageType = MessageType.ConnectionTestRunner
             }
         };
 

@@ -15,7 +15,7 @@ public class ChangeDetectorResolverOptions : IChangeDetectorResolverOptions
     /// <summary>
     /// Key resolvers for individual data object paths
     /// </summary>
-    public Dictionary<string, Func<object, (string key, string[] keyValueProperties)>> ResolversForDataPath { get; } = new();
+    public Dictionary<string, Func<object, (string resourceId, string[] path)>> ResolversForDataPath { get; } = new();
 
     /// <summary>
     /// Change detector resolver options

@@ -30,3 +30,12 @@ public interface IConnectorRegistration
     /// <param name="serviceCollection">The service collection</param> 
     void RegisterServiceDefinitions(IServiceCollection serviceCollection);
 }
+
+/// <summary>
+/// The registration interface for a connector whose registration (system) configuration is
+/// <typeparamref name="TConfig"/>
+/// </summary>
+/// <typeparam name="TConfig">The connector registration configuration type</typeparam>
+public interface IConnectorRegistration<TConfig> : IConnectorRegistration
+{
+}

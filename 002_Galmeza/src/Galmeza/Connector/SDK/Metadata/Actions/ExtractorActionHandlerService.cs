@@ -1,12 +1,9 @@
 using PELNERIX.Hosting.Action;
-using PELNERIX.Hosting.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Galmeza.Connector.SDK.Abstraction.Exceptions;
 using Galmeza.Connector.SDK.Abstraction.Hosting;
-using Galmeza.Connector.SDK.Serialization.Json;
 
 namespace Galmeza.Connector.SDK.Metadata.Actions;
 

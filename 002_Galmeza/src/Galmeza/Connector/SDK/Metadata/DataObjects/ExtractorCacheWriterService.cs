@@ -1,10 +1,8 @@
 using PELNERIX.Hosting.CacheWriter;
-using PELNERIX.Hosting.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Galmeza.Connector.SDK.Abstraction.Exceptions;
 using Galmeza.Connector.SDK.Abstraction.Hosting;
 using Galmeza.Connector.SDK.CacheWriter;
 

@@ -4,14 +4,9 @@ using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Generic;
 using Galmeza.Connector.SDK.Abstraction.Change;
 using Galmeza.Connector.SDK.CacheWriter;
-using Galmeza.Connector.SDK.Client.CacheApi;
-using Galmeza.Connector.SDK.Client.CacheApi.Models;
 using Galmeza.Connector.SDK.Client.ConnectivityApi;
 using Galmeza.Connector.SDK.Client.ConnectivityApi.Models;
 using Galmeza.Connector.SDK.Hosting.Configuration;
-using Galmeza.Connector.SDK.Hosting.Processors.IntegrationProcessor;
-using Galmeza.Connector.SDK.Hosting.Validation;
-using Galmeza.Connector.SDK.Validation;
 
 namespace Galmeza.Connector.SDK.Metadata.DataObjects;
 

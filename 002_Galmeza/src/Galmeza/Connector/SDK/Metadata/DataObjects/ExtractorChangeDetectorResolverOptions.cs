@@ -15,7 +15,7 @@ public class ExtractorChangeDetectorResolverOptions(DataObjectKey dataObjectKey)
     /// <summary>
     /// Never filled here. It stays empty unless a caller adds to it.
     /// </summary>
-    public Dictionary<string, Func<object, (string changeVersion, string[] keyValues)>> ResolversForDataPath { get; } = new();
+    public Dictionary<string, Func<object, (string resourceId, string[] path)>> ResolversForDataPath { get; } = new();
     public DataObjectKey DefaultKeyResolver { get; } = dataObjectKey;
     public List<DataObjectKeyDefinition> ResolvedDataObjectKeys { get; } = new();
 

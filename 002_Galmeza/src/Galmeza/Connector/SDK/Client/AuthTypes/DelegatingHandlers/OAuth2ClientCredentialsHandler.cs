@@ -181,10 +181,10 @@ public class OAuth2ClientCredentialsHandler : DelegatingHandler
 
         if (_oAuth2ClientCredentialsBase.UseTokenStorage)
         {
-            // The full token response is stored under this instance's lock key, with lock
-            // validation left on.
+            // The full token response is stored (PUT, not PATCH) under this instance's lock
+            // key.
             await _connectivityClient.PersistToken(responseBody, _connectionId, _distributedLockKey,
-                overrideLockValidation: false, cancellationToken);
+                usePatch: false, cancellationToken);
         }
     }
     

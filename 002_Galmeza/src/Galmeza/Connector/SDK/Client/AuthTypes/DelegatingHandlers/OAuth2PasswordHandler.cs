@@ -173,7 +173,7 @@ public class OAuth2PasswordHandler : DelegatingHandler
         if (_oAuth2PasswordBase.UseTokenStorage)
         {
             await _connectivityClient.PersistToken(responseBody, _connectionId, _distributedLockKey,
-                overrideLockValidation: false, cancellationToken);
+                usePatch: false, cancellationToken);
         }
     }
 
