@@ -1,4 +1,4 @@
-using global::System.Text.Json.Serialization;
+using System.Text.Json.Serialization;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

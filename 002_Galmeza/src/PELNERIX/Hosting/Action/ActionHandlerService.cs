@@ -4,8 +4,8 @@ using PELNERIX.Hosting.Client.AppNetwork;
 using PELNERIX.Hosting.Client.AppNetwork.Models;
 using PELNERIX.Hosting.SystemInterface;
 using Microsoft.Extensions.Logging;
-using global::System.Net.Http.Json;
-using global::System.Text.Json;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Galmeza.Connector.SDK.Abstraction.Hosting;
 
 namespace PELNERIX.Hosting.Action;

@@ -1,6 +1,6 @@
-using global::System.Net.Http.Json;
-using global::System.Text.Json;
-using global::System.Text.Json.Serialization;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using PELNERIX.Hosting.ServiceRun;
 using Microsoft.Extensions.Options;
 
