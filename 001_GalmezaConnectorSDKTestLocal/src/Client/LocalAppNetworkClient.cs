@@ -81,14 +81,15 @@ public class LocalAppNetworkClient : IAppNetworkClient
 
         foreach (var op in syncOperations)
         {
-            // The duplicate check runs before unescaping, but keys are stored unescaped at 107. A
-            // later key only matches if its raw text equals an earlier key's unescaped form.
-            if (!string.IsNullOrWhiteSpace(op.Key) && encounteredKeys.Contains(op.Key))
+            // Keys are recorded unescaped below, so the duplicate check compares the unescaped
+            // form.
+            if (!string.IsNullOrWhiteSpace(op.Key) && encounteredKeys.Contains(Uri.UnescapeDataString(op.Key)))
             {
                 // The key is expected as "name/value". The text before the first '/' is the key
-                // name, and the text after it is the value used in the message.
-                var failedKey = op.Key.Substring(0, op.Key.IndexOf('/'));
-                var failedKeyValue = $"{op.Key?[(op.Key.IndexOf('/')+1)..]}";
+                // name, and the text after it is the value used in the message; a key without '/'
+                // is all name.
+                var failedKey = op.Key.Split('/')[0];
+                var failedKeyValue = op.Key.Contains('/') ? op.Key[(op.Key.IndexOf('/') + 1)..] : string.Empty;
                 operationResults.Add(new SyncedItemResponse
                 {
                     Operation = op.Operation,
@@ -106,6 +107,7 @@ public class LocalAppNetworkClient : IAppNetworkClient
                         }
                     }
                 });
+                continue;
             }
 
             // Blank or whitespace keys are never recorded, so they can never be reported as
@@ -116,8 +118,8 @@ public class LocalAppNetworkClient : IAppNetworkClient
                 encounteredKeys.Add(op.Key);
             }
             
-            // Every operation, including one already reported as a duplicate above, is passed to
-            // the validator and gets a result appended.
+            // Every operation not reported as a duplicate above is passed to the validator and
+            // gets a result appended.
             operationResults.Add(await _validator.ProcessOperation(schema, op, syncContext));
         }
 
