@@ -136,8 +136,8 @@ internal class LocalConnectivityClient : IConnectivityClient
         // get a 404 instead.
         if (_testDataSource.GetConnectionType() is ConnectionDefinitionType.OAuth2CodeFlow)
         {
-            // This waits for the browser callback with no timeout.
-            tokenData = await GetTokenResponseFromOAuth2CodeFlow(connectionDefinition);
+            // This waits for the browser callback with no timeout; cancelling the token ends the wait.
+            tokenData = await GetTokenResponseFromOAuth2CodeFlow(connectionDefinition, cancellationToken);
         }
         else
         {
@@ -233,7 +233,7 @@ internal class LocalConnectivityClient : IConnectivityClient
         return Task.FromResult(response);
     }
 
-    private async Task<string> GetTokenResponseFromOAuth2CodeFlow(ConnectionContainer connectionContainer)
+    private async Task<string> GetTokenResponseFromOAuth2CodeFlow(ConnectionContainer connectionContainer, CancellationToken cancellationToken)
     {
         // The configuration is read with camelCase names.
         var oauth2Config = JsonSerializer.Deserialize<OAuth2CodeFlowBase>(connectionContainer.Configuration, _options)!;
@@ -269,7 +269,7 @@ internal class LocalConnectivityClient : IConnectivityClient
 
             // Only the first request that reaches the prefix is handled, and the listener is
             // disposed once the egalmeza returns.
-            var context = await listener.GetContextAsync();
+            var context = await listener.GetContextAsync().WaitAsync(cancellationToken);
             string code = context.Request.QueryString["code"]!;
             var response = context.Response;
 
@@ -321,9 +321,10 @@ internal class LocalConnectivityClient : IConnectivityClient
 
             tokenRequest.Content = new FormUrlEncodedContent(body);
 
-            // SendAsync does not throw on an error status. Whatever body comes back is returned
-            // and later stored.
+            // A rejected code (also the empty one sent when consent is denied) throws here, so an
+            // error body is never returned and stored as the token.
             var tokenResponse = await httpClient.SendAsync(tokenRequest);
+            tokenResponse.EnsureSuccessStatusCode();
             var tokenContent = await tokenResponse.Content.ReadAsStringAsync();
 
             return tokenContent;
