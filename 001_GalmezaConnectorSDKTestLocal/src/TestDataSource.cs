@@ -217,10 +217,11 @@ namespace Galmeza.Connector.SDK.Test.Local
 
         private void WriteUpdatedTestSettingsFile()
         {
-            // The relative name resolves against the current working directory.
-            File.WriteAllText(TestSettingsFile, JsonSerializer.Serialize(_testSettingsNode, DefaultSerializerOptions));
+            // The same file the settings were read from, in the application base directory.
+            var filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, TestSettingsFile);
+            File.WriteAllText(filePath, JsonSerializer.Serialize(_testSettingsNode, DefaultSerializerOptions));
 
-            var aDir = Directory.GetParent(TestSettingsFile);
+            var aDir = Directory.GetParent(filePath);
             // Walks up from that directory to the first folder named "bin" and treats its parent
             // as the project root. The copy there is only overwritten if it already exists, and
             // the walk stops at the first "bin" found whether or not a write happens.
