@@ -107,7 +107,7 @@ public class SqliteCacheRepository : ICacheRepository
             var columns = await connection.QueryAsync<SqliteTableInfo>("PRAGMA table_info(records)");
             // Any table without an id column, compared case-insensitively, is treated as an
             // outdated schema.
-            if (columns.All(a => !a.Name.Equals("id", StringComparison.CurrentCultureIgnoreCase)))
+            if (columns.All(a => !a.Name.Equals("id", StringComparison.OrdinalIgnoreCase)))
             {
                 isValid = false;
             }
