@@ -137,14 +137,14 @@ public class AppNetworkServerValidator : IAppNetworkServerValidator
 
         // Insert and update responses report the key as "__velrilinId/{cache id}", replacing any
         // business key the caller sent.
-        if (syncOperation.Operation == "insert" && result is CacheRepositoryResponse<Guid> insertResponse)
+        if (string.Equals(syncOperation.Operation, "insert", StringComparison.OrdinalIgnoreCase) && result is CacheRepositoryResponse<Guid> insertResponse)
         {
             syncOperation.Key = "__velrilinId/" + insertResponse.Data;
         }
 
         // Reaching this point as an update means IsOperationValidBasedOnLookup saw exactly one
         // successful match, so First() has a record to read.
-        if (syncOperation.Operation == "update")
+        if (string.Equals(syncOperation.Operation, "update", StringComparison.OrdinalIgnoreCase))
         {
             // Always update the key value to the cache key value
             syncOperation.Key = "__velrilinId/" + matchKeysResponse.Data!.First().Id;
@@ -383,7 +383,7 @@ public class AppNetworkServerValidator : IAppNetworkServerValidator
         if (lookupResponse is
             {
                 Successful: true, Data: not null
-            } && syncOperation.Operation.Equals("insert", StringComparison.CurrentCultureIgnoreCase) && lookupResponse.Data.Any())
+            } && syncOperation.Operation.Equals("insert", StringComparison.OrdinalIgnoreCase) && lookupResponse.Data.Any())
         {
             response = new SyncedItemResponse
             {
@@ -580,7 +580,7 @@ public class AppNetworkServerValidator : IAppNetworkServerValidator
                     // match.
                     return long.TryParse(keyValues[index], out long intValue) ? intValue : (object?)null;
                 case SchemaValueType.Number:
-                    return double.TryParse(keyValues[index], out double numValue) ? numValue : (object?)null;
+                    return double.TryParse(keyValues[index], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double numValue) ? numValue : (object?)null;
                 case SchemaValueType.Null:
                     return keyValues[index];
                 default:
