@@ -14,7 +14,7 @@ namespace Galmeza.Connector.SDK.Test.Local.Client.Cache
         /// matching, so "delete" and "Delete" match too. A null cacheRecord gives an empty Id
         /// rather than an error. Any other operation name throws ArgumentOutOfRangeException.
         /// </summary>
-        public static ICacheOperation ToCacheOperation(this SyncOperation operation, CacheSyncContext syncContext, CacheRecord? cacheRecord) => (operation.Operation.ToUpper(), operation.Data) switch
+        public static ICacheOperation ToCacheOperation(this SyncOperation operation, CacheSyncContext syncContext, CacheRecord? cacheRecord) => (operation.Operation.ToUpperInvariant(), operation.Data) switch
         {
             ("DELETE", _) => new DeleteOperation
             {
