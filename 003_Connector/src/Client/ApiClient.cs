@@ -17,7 +17,7 @@ public partial class ApiClient : ITargetSystemApiClient
     )
     {
         // Only a 200 counts as success; any other status, even 201 or 204, ends in ApiException.
-        var response = await SendRequest(HttpMethod.Get, relativeUrl, null, cancellationToken).ConfigureAwait(false);
+        var response = await SendRequest(HttpMethod.Get, $"{relativeUrl}{(relativeUrl.Contains('?') ? '&' : '?')}page={page}", null, cancellationToken).ConfigureAwait(false);
 
         var apiResponse = new ApiResponse<PaginatedResponse<T>>
         {
@@ -60,8 +60,8 @@ public partial class ApiClient : ITargetSystemApiClient
         CancellationToken cancellationToken = default
     )
     {
-        // The since argument is accepted but not added to the request URL.
-        var response = await SendRequest(HttpMethod.Get, relativeUrl, null, cancellationToken).ConfigureAwait(false);
+        // The since argument is sent URL-escaped as the "since" query parameter.
+        var response = await SendRequest(HttpMethod.Get, $"{relativeUrl}{(relativeUrl.Contains('?') ? '&' : '?')}since={Uri.EscapeDataString(since)}", null, cancellationToken).ConfigureAwait(false);
 
         var apiResponse = new ApiResponse<IEnumerable<T>>
         {
