@@ -1,45 +1,34 @@
 using System.Net;
-using System.Reflection;
+using Connector.Client;
 
 namespace Connector.Tests;
 
-/// <summary>
-/// Calls the connector's ApiClient directly. The test project does not reference the connector's
-/// assembly, so the built Connector.dll is loaded and its methods are called by reflection.
-/// </summary>
 public class ApiClientTests
 {
-    private static readonly Lazy<Type> ApiClient = new(() =>
+    [Fact]
+    public async Task SendsThePageAndTheLastSyncTimeInTheQuery()
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Connector.slnx")))
-            root = Path.GetDirectoryName(root)!;
-        var configuration = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent!.Name;
-        return Assembly.LoadFrom(Path.Combine(root, "003_Connector", "bin", configuration, "net10.0", "Connector.dll")).GetType("Connector.Client.ApiClient")!;
-    });
+        var handler = new RecordingHandler();
+        var client = new ApiClient(new HttpClient(handler) { BaseAddress = new Uri("http://127.0.0.1/") });
 
-    [Theory]
-    [InlineData("GetRecords", 2, "{\"page\":2,\"items\":[]}", "?page=2")]
-    [InlineData("GetRecordsSince", "2020-06-01T00:00:00+00:00", "[]", "?since=2020-06-01T00%3A00%3A00%2B00%3A00")]
-    public async Task SendsTheArgumentInTheQuery(string method, object argument, string body, string query)
-    {
-        var handler = new RecordingHandler(body);
-        var client = Activator.CreateInstance(ApiClient.Value, new HttpClient(handler) { BaseAddress = new Uri("http://127.0.0.1/") });
+        handler.Body = "{\"page\":2,\"items\":[]}";
+        await client.GetRecords<object>("mealplanner/records", 2);
+        Assert.Equal("?page=2", handler.Uri!.Query);
 
-        var call = (Task)ApiClient.Value.GetMethod(method)!.MakeGenericMethod(typeof(object)).Invoke(client, ["mealplanner/records", argument, CancellationToken.None])!;
-        await call;
-
-        Assert.Equal(query, handler.Uri!.Query);
+        handler.Body = "[]";
+        await client.GetRecordsSince<object>("mealplanner/records", "2020-06-01T00:00:00+00:00");
+        Assert.Equal("?since=2020-06-01T00%3A00%3A00%2B00%3A00", handler.Uri!.Query);
     }
 
-    private sealed class RecordingHandler(string body) : HttpMessageHandler
+    private sealed class RecordingHandler : HttpMessageHandler
     {
         public Uri? Uri { get; private set; }
+        public string Body { get; set; } = "";
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             Uri = request.RequestUri;
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) });
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(Body) });
         }
     }
 }
