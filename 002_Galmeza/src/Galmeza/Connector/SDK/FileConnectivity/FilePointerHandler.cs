@@ -137,7 +137,7 @@ public class FilePointerHandler
             {
                 Location = location,
                 Filename = string.IsNullOrWhiteSpace(filename)
-                    ? response.Content.Headers.ContentDisposition?.FileName ?? FilePointer.DefaultFilename
+                    ? response.Content.Headers.ContentDisposition?.FileNameStar ?? response.Content.Headers.ContentDisposition?.FileName ?? FilePointer.DefaultFilename
                     : filename,
                 ContentType = string.IsNullOrWhiteSpace(contentType)
                     ? response.Content.Headers.ContentType?.MediaType ?? FilePointer.DefaultContentType
@@ -177,7 +177,7 @@ public class FilePointerHandler
             {
                 Location = location,
                 Filename = string.IsNullOrWhiteSpace(filename)
-                    ? response.Content.Headers.ContentDisposition?.FileName?? FilePointer.DefaultFilename
+                    ? response.Content.Headers.ContentDisposition?.FileNameStar ?? response.Content.Headers.ContentDisposition?.FileName ?? FilePointer.DefaultFilename
                     : filename,
                 ContentType = string.IsNullOrWhiteSpace(contentType)
                     ? response.Content.Headers.ContentType?.MediaType ?? FilePointer.DefaultContentType
