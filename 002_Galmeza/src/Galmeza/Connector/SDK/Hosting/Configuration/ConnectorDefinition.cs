@@ -20,9 +20,9 @@ public class ConnectorDefinition
 
     public string Key
     {
-        // An empty or whitespace key counts as unset, so Key falls back to UrlPart. Example: Key
-        // set to "   " with UrlPart "crm" returns "crm".
-        get { return string.IsNullOrWhiteSpace(_key) ? UrlPart : _key; }
+        // An empty or whitespace key counts as unset, so Key falls back to the url part, or to an
+        // empty string when neither is set. Example: Key set to "   " with UrlPart "crm" returns "crm".
+        get { return string.IsNullOrWhiteSpace(_key) ? _urlPart ?? string.Empty : _key; }
         set { _key = value; }
     }
 
