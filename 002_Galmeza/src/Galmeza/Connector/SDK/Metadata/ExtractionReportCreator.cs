@@ -309,12 +309,13 @@ public class ExtractionReportCreator
         // ConfigureChangeDetectorProvider is invoked instead of ConfigureService.
         var types = GetTypesByGenericDefinitionInConnectorAssembly(typeof(ICacheWriterServiceDefinition<>));
 
-        var detectorFactory = new ExtractorChangeDetectorFactory();
-
         var result = new ChangeDetectorDefinitions();
 
         foreach (var type in types)
         {
+            // A factory per type, so keys and a default resolver of one type are not carried into
+            // the next.
+            var detectorFactory = new ExtractorChangeDetectorFactory();
             var serviceDef = Activator.CreateInstance(type);
             if (serviceDef == null)
             {
