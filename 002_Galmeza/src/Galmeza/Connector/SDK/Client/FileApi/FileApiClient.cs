@@ -30,7 +30,7 @@ public class FileApiClient : IFileApiClient
         CancellationToken cancellationToken = default)
     {
         var streamContent = new StreamContent(content);
-        streamContent.Headers.ContentType = new MediaTypeHeaderValue(contentType);
+        streamContent.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
         // Disposing the form also disposes streamContent, and with it the caller's content stream.
         using var formData = new MultipartFormDataContent
         {
