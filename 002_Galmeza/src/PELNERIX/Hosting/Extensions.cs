@@ -62,7 +62,8 @@ public static class Extensions
         // level stays in force.
         if (hostContext.GetServiceRunRequest().ConfigurationJson.TryJsonParse(out JsonDocument? document))
         {
-            JsonElement root = document!.RootElement;
+            using JsonDocument parsedDocument = document!;
+            JsonElement root = parsedDocument.RootElement;
 
             // Enum.TryParse is case-sensitive here, so "debug" is ignored while "Debug" applies.
             if (root.TryGetProperty("Logging", out JsonElement logging) &&
@@ -120,7 +121,8 @@ public static class Extensions
 
         if (hostContext.GetServiceRunRequest().ConfigurationJson.TryJsonParse(out JsonDocument? document))
         {
-            JsonElement root = document!.RootElement;
+            using JsonDocument parsedDocument = document!;
+            JsonElement root = parsedDocument.RootElement;
 
             if (root.TryGetProperty("Logging", out JsonElement logging) &&
                 logging.TryGetProperty("Verbosity", out JsonElement verbosityElement))
@@ -431,7 +433,9 @@ public static class Extensions
 
     public static bool TryJsonParse(this string json)
     {
-        return TryJsonParse(json, out _, out _);
+        var parsed = TryJsonParse(json, out var document, out _);
+        document?.Dispose();
+        return parsed;
     }
 
     /// <summary>
@@ -522,10 +526,10 @@ public static class Extensions
                 type.GetInterfaces().Any(i => i.IsGenericType &&
                                               i.GetGenericTypeDefinition() == typeof(IEnumerable<>)))
             {
-                // Uses the first generic argument of the type itself, not of its IEnumerable<>
-                // interface. For Dictionary<K,V> this gives K, and for generic types that are not
-                // collections, any match reports the wrong element.
-                Type elementType = type.GetGenericArguments().First();
+                // Uses the generic argument of the IEnumerable<> the type implements, so
+                // Dictionary<K,V> gives KeyValuePair<K,V>.
+                Type elementType = (genericTypeDef == typeof(IEnumerable<>) ? type : type.GetInterfaces().First(i => i.IsGenericType &&
+                    i.GetGenericTypeDefinition() == typeof(IEnumerable<>))).GetGenericArguments().First();
                 return (true, elementType.GetTypeCategory(), elementType);
             }
         }
