@@ -105,6 +105,8 @@ public abstract class GenericServiceRunner : IServiceRunner
         Console.WriteLine($"Time to validate context: {Stopwatch.ElapsedMilliseconds}");
         Stopwatch.Stop();
 
+        // The provider built only to log validation errors is not needed after validation.
+        ServiceProvider?.Dispose();
         return systemResult && serviceResult && appResult && serviceRunResult;
     }
 
@@ -127,14 +129,18 @@ public abstract class GenericServiceRunner : IServiceRunner
         if (string.IsNullOrWhiteSpace(configurationJson))
             return false;
 
-        if (configurationJson.TryJsonParse(out _, out var exception))
+        if (configurationJson.TryJsonParse(out var document, out var exception))
+        {
+            document.Dispose();
             return true;
+        }
 
         // The provider and logger are created on the first error only and then reused by later
         // validations.
         ServiceProvider ??= ServiceCollection.BuildServiceProvider();
         Logger ??= ServiceProvider.GetRequiredService<ILogger<GenericServiceRunner>>();
         Logger.LogError(exception, "Service Run Configuration is not parsable as JSON");
+        ServiceProvider.Dispose();
         throw exception;
     }
 

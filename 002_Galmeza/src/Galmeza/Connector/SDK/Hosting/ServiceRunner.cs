@@ -76,8 +76,8 @@ public class ServiceRunner : GenericServiceRunner
     private async Task RunServiceAsync(IConnectorServiceDefinition serviceDefinition, CancellationToken cancellationToken)
     {
         // Everything has to be registered before this point. Later additions to the collection are
-        // not seen by this provider.
-        var serviceProvider = this.ServiceCollection.BuildServiceProvider();
+        // not seen by this provider. It is disposed when the run ends, also when the service throws.
+        await using var serviceProvider = this.ServiceCollection.BuildServiceProvider();
 
         Stopwatch.Restart();
 
@@ -94,9 +94,5 @@ public class ServiceRunner : GenericServiceRunner
         // and running the service.
         Console.WriteLine($"Time to Finish Service: {Stopwatch.ElapsedMilliseconds}");
         Stopwatch.Restart();
-
-        // Only reached when the service completes. If RunAsync throws, the provider is not
-        // disposed here.
-        await serviceProvider.DisposeAsync();
     }
 }
