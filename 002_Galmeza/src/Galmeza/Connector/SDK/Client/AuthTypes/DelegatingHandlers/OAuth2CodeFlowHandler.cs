@@ -72,12 +72,12 @@ public class OAuth2CodeFlowHandler : DelegatingHandler
                 return;
             }
 
-            // Reloads the stored token first, which also brings in the latest refresh token needed
-            // to build the refresh request.
-            await GetSavedToken();
-
             try
             {
+                // Reloads the stored token first, which also brings in the latest refresh token
+                // needed to build the refresh request.
+                await GetSavedToken();
+
                 if (_token is null || forceRefresh)
                 {
                     var gotLock = await AcquireLock();
