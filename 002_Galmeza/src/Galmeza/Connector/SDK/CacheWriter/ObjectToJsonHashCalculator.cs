@@ -6,7 +6,7 @@ namespace Galmeza.Connector.SDK.CacheWriter {
     public static class ObjectToJsonHashCalculator {
         public static string CalculateHash(object obj) {
 
-            MD5 md5 = MD5.Create();
+            using MD5 md5 = MD5.Create();
 
             byte[] jsonSerialized = JsonSerializer.SerializeToUtf8Bytes(obj);
 
