@@ -47,6 +47,7 @@ public class OAuth2ClientCredentialsHandler : DelegatingHandler
             return responseMessage;
         }
 
+        responseMessage.Dispose();
         // Forcing a refresh replaces the token that was just rejected. The retry response is
         // returned whatever its status, so there is never a second retry.
         await GetToken(cancellationToken, true);
@@ -155,7 +156,8 @@ public class OAuth2ClientCredentialsHandler : DelegatingHandler
 
     private async Task HandleAuthenticationRequest(CancellationToken cancellationToken)
     {
-        var response = await base.SendAsync(CreateAuthenticationRequest(), cancellationToken);
+        using var authenticationRequest = CreateAuthenticationRequest();
+        using var response = await base.SendAsync(authenticationRequest, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
             // On a non-success status this logs and returns rather than throwing, so the request
@@ -166,7 +168,7 @@ public class OAuth2ClientCredentialsHandler : DelegatingHandler
             return;
         }
 
-        var responseBody =
+        using var responseBody =
             await response.Content.ReadFromJsonAsync<JsonDocument>(cancellationToken) ??
             throw new JsonException("Error deserializing authentication JSON response while retrieving OAuth Token");
 

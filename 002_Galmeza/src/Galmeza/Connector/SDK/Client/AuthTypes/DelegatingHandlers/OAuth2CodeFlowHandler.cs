@@ -40,6 +40,7 @@ public class OAuth2CodeFlowHandler : DelegatingHandler
         var response = await base.SendAsync(request, cancellationToken);
         if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
         {
+            response.Dispose();
             // Force-refreshes the token and sets the new bearer header before the single retry.
             await InitializeToken(request, cancellationToken, true);
 
@@ -85,11 +86,11 @@ public class OAuth2CodeFlowHandler : DelegatingHandler
                     // denied the lock.
                     if (gotLock && (_token is null || forceRefresh))
                     {
-                        var refreshRequest = GetRefreshTokenRequest();
+                        using var refreshRequest = GetRefreshTokenRequest();
 
                         // Sent through base.SendAsync so that the refresh request does not pass
                         // back through this handler.
-                        var response = await base.SendAsync(refreshRequest, cancellationToken);
+                        using var response = await base.SendAsync(refreshRequest, cancellationToken);
                         response.EnsureSuccessStatusCode();
 
                         var responseString = await response.Content.ReadAsStringAsync(cancellationToken);

@@ -47,6 +47,7 @@ public class OAuth2PasswordHandler : DelegatingHandler
             return responseMessage;
         }
 
+        responseMessage.Dispose();
         // The retry uses a newly requested token, and whatever that retry returns is passed back
         // to the caller.
         await GetToken(cancellationToken, true);
@@ -145,7 +146,8 @@ public class OAuth2PasswordHandler : DelegatingHandler
 
     private async Task HandleAuthenticationRequest(CancellationToken cancellationToken)
     {
-        var response = await base.SendAsync(CreateAuthenticationRequest(), cancellationToken);
+        using var authenticationRequest = CreateAuthenticationRequest();
+        using var response = await base.SendAsync(authenticationRequest, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
             // A failure status clears the token and returns without throwing, so the caller sends
@@ -157,7 +159,7 @@ public class OAuth2PasswordHandler : DelegatingHandler
             return;
         }
 
-        var responseBody =
+        using var responseBody =
             await response.Content.ReadFromJsonAsync<JsonDocument>(cancellationToken) ??
             throw new JsonException("Error deserializing authentication JSON response while retrieving OAuth Token");
 
