@@ -17,7 +17,7 @@ internal static class TokenStorageExtensions
     }
 
     /// <summary>
-    /// Returns true when the lock was obtained, meaning the service did not answer 423.
+    /// Returns true when the lock was obtained, meaning the service answered with a success code.
     /// </summary>
     public static async Task<bool> AcquireDistributedTokenLock(this IConnectivityClient client, Guid connectionId, string lockKey, CancellationToken cancellationToken)
     {
@@ -30,9 +30,8 @@ internal static class TokenStorageExtensions
             throw new Exception($"Token Storage API returned a failed response {result.StatusCode}");
         }
 
-        // Any non-423 failure, such as a 500, also returns true here, because only IsLocked is
-        // inspected.
-        return result.Data.IsLocked is false;
+        // A 423 or any other failure, such as a 500, means the lock was not obtained.
+        return result.Data.IsLocked is false && result.Successful;
     }
 
     public static async Task PersistToken(this IConnectivityClient client, JsonDocument token, Guid connectionId, string lockKey, bool usePatch = false, CancellationToken cancellationToken = default)

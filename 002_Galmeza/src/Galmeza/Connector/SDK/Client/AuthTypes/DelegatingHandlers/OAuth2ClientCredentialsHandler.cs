@@ -148,8 +148,8 @@ public class OAuth2ClientCredentialsHandler : DelegatingHandler
         }
         else
         {
-            // Another instance holds the lock and is presumably fetching a token; this reads
-            // whatever is stored now, which may still be null.
+            // The lock was not obtained (another instance presumably holds it and is fetching a
+            // token); this reads whatever is stored now, which may still be null.
             _token = await TryGetDistributedToken(cancellationToken);
         }
     }

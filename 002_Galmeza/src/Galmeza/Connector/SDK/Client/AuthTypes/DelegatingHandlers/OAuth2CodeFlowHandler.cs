@@ -165,9 +165,9 @@ public class OAuth2CodeFlowHandler : DelegatingHandler
             throw new Exception($"Token Storage API returned a failed response {response.StatusCode}");
         }
 
-        // Another holder has the lock: this picks up its saved token and reports that no refresh
-        // should be done.
-        if (response.Data.IsLocked)
+        // Another holder has the lock, or the service failed to grant it: this picks up the saved
+        // token and reports that no refresh should be done.
+        if (response.Data.IsLocked || !response.Successful)
         {
             await GetSavedToken();
             return false;
