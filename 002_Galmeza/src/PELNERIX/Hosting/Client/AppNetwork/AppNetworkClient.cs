@@ -144,9 +144,8 @@ public class AppNetworkClient : IAppNetworkClient
             .GetAsync($"appnetwork/actions/{actionInstanceId}", cancellationToken)
             .ConfigureAwait(false);
 
-        // Data is only read on success. RawContent is read from the same content afterwards; it
-        // comes back buffered, so the stream is still readable and unaffected by the earlier JSON
-        // read.
+        // Data is only read on success. The JSON read disposes the content's stream, so RawContent
+        // is a new stream over the buffered body bytes.
         return new WrappedHttpResponse<QueuedAction>
         {
             StatusCode = (int)response.StatusCode,
@@ -154,7 +153,7 @@ public class AppNetworkClient : IAppNetworkClient
             Data = response.IsSuccessStatusCode
                 ? await response.Content.ReadFromJsonAsync<QueuedAction>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
                 : null,
-            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
     }
 
@@ -174,7 +173,7 @@ public class AppNetworkClient : IAppNetworkClient
             Data = response.IsSuccessStatusCode
                 ? await response.Content.ReadFromJsonAsync<QueuedActions>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
                 : null,
-            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
     }
 
@@ -198,7 +197,7 @@ public class AppNetworkClient : IAppNetworkClient
             Data = rawResponse.IsSuccessStatusCode
                 ? await rawResponse.Content.ReadFromJsonAsync<QueuedActions>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
                 : null,
-            RawContent = await rawResponse.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await rawResponse.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
 
         // Data is false when the call failed or the body was null, so a false result alone does
@@ -286,7 +285,7 @@ public class AppNetworkClient : IAppNetworkClient
             Data = response.IsSuccessStatusCode
                 ? await response.Content.ReadFromJsonAsync<QueueActionResponse>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
                 : null,
-            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
     }
 
@@ -318,7 +317,7 @@ public class AppNetworkClient : IAppNetworkClient
             Data = response.IsSuccessStatusCode
                 ? await response.Content.ReadFromJsonAsync<DataObject>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
                 : null,
-            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
     }
 
@@ -337,7 +336,7 @@ public class AppNetworkClient : IAppNetworkClient
             Data = response.IsSuccessStatusCode
                 ? await response.Content.ReadFromJsonAsync<CreateChangeSessionResponse>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
                 : null,
-            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
     }
 
@@ -360,7 +359,7 @@ public class AppNetworkClient : IAppNetworkClient
             Data = response.IsSuccessStatusCode
                 ? await response.Content.ReadFromJsonAsync<PaginatedResponse<JsonDocument>>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
                 : null,
-            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
     }
 
@@ -379,7 +378,7 @@ public class AppNetworkClient : IAppNetworkClient
             Data = response.IsSuccessStatusCode
                 ? await response.Content.ReadFromJsonAsync<List<DetectedChange>>(_jsonSerializerOptions, cancellationToken).ConfigureAwait(false)
                 : null,
-            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
     }
 
