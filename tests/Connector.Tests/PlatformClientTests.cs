@@ -1,7 +1,11 @@
 using System.Net;
 using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
+using PELNERIX.Hosting;
 using PELNERIX.Hosting.Action;
+using PELNERIX.Hosting.CacheWriter;
 using PELNERIX.Hosting.Client;
 using PELNERIX.Hosting.Client.AppNetwork;
 
@@ -43,5 +47,48 @@ public class PlatformClientTests
         };
 
         Assert.All(responses, r => Assert.NotEmpty(new StreamReader(r.RawContent!).ReadToEnd()));
+    }
+
+    private sealed record Meal(string Id, string Name);
+
+    private sealed class MealReader : IDataReader
+    {
+        public Task<IEnumerable<object>> GetDataAsync(CancellationToken cancellationToken) =>
+            Task.FromResult<IEnumerable<object>>([new Meal("1", "soup"), new Meal("2", "salad")]);
+    }
+
+    private sealed class MealKeys : IKeyResolver
+    {
+        public string ResolveKeyForObject(object obj) => ((Meal)obj).Id;
+    }
+
+    private sealed class MealCacheWriter : CacheWriterService
+    {
+        public MealCacheWriter(IHostContext hostContext, IAppNetworkClient client)
+            : base(hostContext, NullLogger<CacheWriterService>.Instance, client, null!) =>
+            RegisterDataReader<MealReader>("meal-planner/app/1/meal-planning", new CacheWriterObjectConfig { UploadObject = true },
+                new DataReaderSettings { UseChangeDetection = true });
+
+        protected override IKeyResolver GetKeyResolver(string dataObjectPointer) => new MealKeys();
+    }
+
+    [Fact]
+    public async Task LegacyCacheWriterSendsEachChangedRecordUnderItsOwnKey()
+    {
+        var handler = new JsonHandler(r => r.RequestUri!.AbsolutePath switch
+        {
+            var path when path.EndsWith("/sessions") => $"{{\"sessionId\":\"{Guid.NewGuid()}\"}}",
+            var path when path.EndsWith("/changes") => "[{\"key\":\"1\",\"result\":\"NEW\"},{\"key\":\"2\",\"result\":\"CHANGE\"}]",
+            var path when path.EndsWith("/close") => "{\"total\":0,\"items\":[]}",
+            _ => "{}"
+        });
+        var services = new ServiceCollection().AddSingleton<MealReader>();
+        var hostContext = new HostContext(new Subscriber { UrlPart = "s" }, null!, null!, null!, null!, null!, services);
+
+        await new MealCacheWriter(hostContext, Client(handler)).RunAsync(CancellationToken.None);
+
+        Assert.Contains("\"key\":\"2\"", handler.Bodies[0]);
+        Assert.Equal("[{\"operation\":\"insert\",\"key\":\"1\",\"data\":{\"Id\":\"1\",\"Name\":\"soup\"}}," +
+            "{\"operation\":\"update\",\"key\":\"2\",\"data\":{\"Id\":\"2\",\"Name\":\"salad\"}}]", handler.Bodies[1]);
     }
 }

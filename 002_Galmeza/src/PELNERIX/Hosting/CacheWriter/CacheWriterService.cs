@@ -44,6 +44,15 @@ public class CacheWriterService
     /// </summary>
     private const int RecordReadBatchSize = 25;
 
+    /// <summary>
+    /// Gives the unique key of each record posted with change detection. The base has none, so a
+    /// subclass must override it before any reader uses change detection.
+    /// </summary>
+    protected virtual IKeyResolver? GetKeyResolver(string dataObjectPointer)
+    {
+        throw new Exception("Not implemented");
+    }
+
     protected void RegisterDataReader<TReader>(
         string fullyQualifiedDataObjectPath,
         ICacheWriterObjectConfig config,
@@ -162,6 +171,7 @@ public class CacheWriterService
     private async Task SyncWithChangeDetection(IDataReader legacyDataReader, DataReaderInfo readerInfo)
     {
         IEnumerable<object> records = await legacyDataReader.GetDataAsync(_cancellationToken);
+        IKeyResolver keyResolver = GetKeyResolver(readerInfo.DataObjectPath.ToString())!;
 
         int newRecords = 0;
         int updatedRecords = 0;
@@ -180,8 +190,9 @@ public class CacheWriterService
             return;
         }
 
-        // All records are read before the session opens; batching only splits the requests.
-        var batchedRecords = records.Batch(RecordReadBatchSize);
+        // All records are read before the session opens; batching only splits the requests. Each
+        // batch is listed once, as it is enumerated again to find the records the changes name.
+        var batchedRecords = records.Batch(RecordReadBatchSize).Select(batch => batch.ToList());
 
         foreach (var recordBatch in batchedRecords)
         {
@@ -191,7 +202,7 @@ public class CacheWriterService
                 batchedRecordHashes.Add(
                     new SessionChange
                     {
-                        Key = "",
+                        Key = keyResolver.ResolveKeyForObject(record),
                         Hash = CreateMd5Hash(record)
                     }
                 );
@@ -237,9 +248,9 @@ public class CacheWriterService
                     continue;
                 }
 
-                // The record sent with the operation is the first one in the batch for which the
-                // predicate holds; when none does, this throws and the reader's run ends.
-                updatedData.Add(new SyncOperation(syncOperationType, detectedChange.Key, recordBatch.First(f => "" == detectedChange.Key)));
+                // The record sent with the operation is the one in the batch with the change's key;
+                // when none has it, this throws and the reader's run ends.
+                updatedData.Add(new SyncOperation(syncOperationType, detectedChange.Key, recordBatch.First(f => keyResolver.ResolveKeyForObject(f) == detectedChange.Key)));
             }
 
             // Called for every batch, including when updatedData is empty because nothing changed.
@@ -260,6 +271,12 @@ public class CacheWriterService
                 createSessionResponse.Data.SessionId,
                 _cancellationToken
             );
+
+        if (!closeResponse.Successful || closeResponse.Data == null)
+        {
+            _logger.LogError("Unable to close change session ({0})", closeResponse.StatusCode);
+            return;
+        }
 
         // Deletes are sent only after all batches, once the session is closed, and only for the
         // entries the close response lists.
