@@ -261,9 +261,9 @@ public class ActionHandlerService : IConnectorService
             {
                 _logger.LogError(ex, "An error occurred when handling an action with ID {ActionInstance}", actionInstanceId);
                 var failedForException = ActionHandlerOutcome.Failed(TextResult.Create("An unhandled exception occured while executing action handler. The action may not have been applied to the target system."));
-                // Schema validation is never skipped on this closeout, even if the handler path
-                // had set the flag.
-                var unhandledStatus = await CloseActionAsync(actionInstance, failedForException, queuedActionHandlerInfo.QueuedActionHandlerConfig.OperationOrigin, false).ConfigureAwait(false);
+                // Schema validation is skipped on this closeout only when the handler path set the
+                // flag.
+                var unhandledStatus = await CloseActionAsync(actionInstance, failedForException, queuedActionHandlerInfo.QueuedActionHandlerConfig.OperationOrigin, _skipSchemaValidation).ConfigureAwait(false);
                 if (!unhandledStatus.Success)
                 {
                     _logger.LogError("Failed ({StatusCode}) to close out action instance {ActionInstanceId}: {ResponseBody}", unhandledStatus.ResponseCode, actionInstance.Id, unhandledStatus.ResponseBody);
@@ -362,7 +362,7 @@ public class ActionHandlerService : IConnectorService
                     {
                         _logger.LogError(ex, "An error occurred when handling an action with ID {ActionInstance}", actionInstance.Id);
                         var failedForException = ActionHandlerOutcome.Failed(TextResult.Create("An unhandled exception occured while executing action handler. The action may not have been applied to the target system."));
-                        var unhandledStatus = await CloseActionAsync(actionInstance, failedForException, queuedActionHandlerInfo.QueuedActionHandlerConfig.OperationOrigin).ConfigureAwait(false);
+                        var unhandledStatus = await CloseActionAsync(actionInstance, failedForException, queuedActionHandlerInfo.QueuedActionHandlerConfig.OperationOrigin, _skipSchemaValidation).ConfigureAwait(false);
                         if (!unhandledStatus.Success)
                         {
                             _logger.LogError("Failed ({StatusCode}) to close out action instance {ActionInstanceId}: {ResponseBody}", unhandledStatus.ResponseCode, actionInstance.Id, unhandledStatus.ResponseBody);
@@ -393,7 +393,7 @@ public class ActionHandlerService : IConnectorService
 
     /// <summary>
     /// A null connection context closes the action as failed here and then throws. The caller's
-    /// catch then closes it a second time.
+    /// catch then closes it a second time, also skipping schema validation.
     /// </summary>
     private async Task<ActionHandlerOutcome> HandleQueuedActionAsync(ActionHandlerInfo actionHandlerInfo, ActionInstance queuedAction)
     {

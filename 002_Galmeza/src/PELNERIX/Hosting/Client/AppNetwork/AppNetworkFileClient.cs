@@ -41,7 +41,10 @@ public class AppNetworkFileClient : IAppNetworkFileClient
     {
         var response = await _httpClient.GetAsync("appnetwork/subscribers/" + urlPart + "/files/" + id, cancellationToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
+        {
+            response.Dispose();
             return null;
+        }
         return await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
     }
         
@@ -52,7 +55,10 @@ public class AppNetworkFileClient : IAppNetworkFileClient
     {
         var response = await _httpClient.GetAsync($"appnetwork/subscribers/{urlPart}/files/legacy/{id}", cancellationToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
+        {
+            response.Dispose();
             return null;
+        }
         return await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
     }
 }

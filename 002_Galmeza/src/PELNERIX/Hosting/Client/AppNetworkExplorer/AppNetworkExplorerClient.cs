@@ -192,7 +192,7 @@ public class AppNetworkExplorerClient : IAppNetworkExplorerClient
         CancellationToken cancellationToken = default)
     {
         var queryPath =
-            $"v1/cache_records/{partitionKey}/{cacheId}?PartitionKeyType=raw";
+            $"v1/cache_records/{Uri.EscapeDataString(partitionKey)}/{cacheId}?PartitionKeyType=raw";
         if (selectProperties is not null)
         {
             // Each property becomes a repeated SelectProperties query parameter, e.g. ["a","b"]
