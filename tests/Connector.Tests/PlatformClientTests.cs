@@ -8,6 +8,7 @@ using PELNERIX.Hosting.Action;
 using PELNERIX.Hosting.CacheWriter;
 using PELNERIX.Hosting.Client;
 using PELNERIX.Hosting.Client.AppNetwork;
+using PELNERIX.Hosting.Client.AppNetworkExplorer;
 
 namespace Connector.Tests;
 
@@ -33,7 +34,9 @@ public class PlatformClientTests
     [Fact]
     public async Task AppNetworkResponsesKeepTheirRawBodyReadable()
     {
-        var client = Client(new JsonHandler(r => r.RequestUri!.AbsolutePath.EndsWith("/changes") ? "[]" : "{\"data\":[]}"));
+        var handler = new JsonHandler(r => r.RequestUri!.AbsolutePath.EndsWith("/changes") ? "[]" : "{\"data\":[]}");
+        var client = Client(handler);
+        var explorer = new AppNetworkExplorerClient(new HttpClient(handler), Options.Create(new AppNetworkExplorerOptions { BaseUrl = "http://explorer.test/" }));
         var responses = new List<WrappedHttpResponse>
         {
             await client.GetQueuedAction(Guid.NewGuid()),
@@ -44,6 +47,7 @@ public class PlatformClientTests
             await client.CreateChangeSession("s", "meal-planner/app/1/meal-planning"),
             await client.CloseChangeSession("s", "meal-planner/app/1/meal-planning", Guid.NewGuid()),
             await client.PostChangesToSession("s", "meal-planner/app/1/meal-planning", Guid.NewGuid(), []),
+            await explorer.GetCacheRecord<object>("meals", Guid.NewGuid()),
         };
 
         Assert.All(responses, r => Assert.NotEmpty(new StreamReader(r.RawContent!).ReadToEnd()));

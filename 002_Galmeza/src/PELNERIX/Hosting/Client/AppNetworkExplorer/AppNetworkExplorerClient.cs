@@ -52,7 +52,7 @@ public class AppNetworkExplorerClient : IAppNetworkExplorerClient
             Data = response.IsSuccessStatusCode ?
                 await response.Content.ReadFromJsonAsync<PaginatedResponse<CacheRecord<T>>>(cancellationToken).ConfigureAwait(false)
                 : null,
-            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
     }
 
@@ -211,7 +211,7 @@ public class AppNetworkExplorerClient : IAppNetworkExplorerClient
             Data = response.IsSuccessStatusCode ?
                 await response.Content.ReadFromJsonAsync<CacheRecord<T>>(cancellationToken).ConfigureAwait(false)
                 : null,
-            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
     }
 
@@ -238,7 +238,7 @@ public class AppNetworkExplorerClient : IAppNetworkExplorerClient
             Data = response.IsSuccessStatusCode ?
                 await response.Content.ReadFromJsonAsync<CacheRecord<T>>(cancellationToken).ConfigureAwait(false)
                 : null,
-            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
     }
 
@@ -262,7 +262,7 @@ public class AppNetworkExplorerClient : IAppNetworkExplorerClient
             Data = response.IsSuccessStatusCode ?
                 await response.Content.ReadFromJsonAsync<PaginatedResponse<AppNetworkExplorerActionInstance>>(cancellationToken).ConfigureAwait(false) 
                 : null,
-            RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
+            RawContent = new MemoryStream(await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false))
         };
     }
     
