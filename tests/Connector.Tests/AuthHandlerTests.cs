@@ -12,12 +12,6 @@ namespace Connector.Tests;
 
 public class AuthHandlerTests
 {
-    private sealed class Reply(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-            => Task.FromResult(answer(request));
-    }
-
     private sealed class Connection : IHostConnectionContext
     {
         public ConnectionContainer GetConnection() => new() { ConnectionId = Guid.NewGuid() };
@@ -28,11 +22,11 @@ public class AuthHandlerTests
     {
         // The token store holds an entry without access_token, so reloading it throws on every call.
         var store = new ConnectivityClient(
-            new HttpClient(new Reply(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{}", Encoding.UTF8, "application/json") })),
+            new HttpClient(new ReplyHandler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{}", Encoding.UTF8, "application/json") })),
             Options.Create(new ConnectivityOptions { BaseUrl = "http://store/" }));
         using var client = new HttpClient(new OAuth2CodeFlowHandler(new OAuth2CodeFlowBase(), store, NullLogger<OAuth2CodeFlowHandler>.Instance, new Connection())
         {
-            InnerHandler = new Reply(_ => new HttpResponseMessage(HttpStatusCode.OK))
+            InnerHandler = new ReplyHandler(_ => new HttpResponseMessage(HttpStatusCode.OK))
         });
 
         // The second call must fail the same way rather than wait forever for the token semaphore.

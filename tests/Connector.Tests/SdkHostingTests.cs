@@ -70,7 +70,7 @@ public class SdkHostingTests
     public async Task StageFileAcceptsAContentTypeWithParameters()
     {
         MediaTypeHeaderValue? sent = null;
-        var handler = new Handler(request =>
+        var handler = new ReplyHandler(request =>
         {
             sent = ((MultipartFormDataContent)request.Content!).First().Headers.ContentType;
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("{\"token\":\"t\",\"size\":1}") };
@@ -87,12 +87,6 @@ public class SdkHostingTests
     {
         public Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken = default) =>
             Task.FromResult(respond());
-    }
-
-    private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> respond) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(respond(request));
     }
 
     // The extraction scans the entry assembly; the test sets it to this one, which holds these.
