@@ -33,7 +33,7 @@ public sealed class ProgramRun : IDisposable
     }
 
     /// <summary>A copy of the connector program, with its settings files as shipped.</summary>
-    public static ProgramRun Connector() => new("003_Connector");
+    public static ProgramRun Connector() => new("Connector");
 
     /// <summary>Starts the meal-planning API stand-in on a free loopback port with its sample data.</summary>
     public static ProgramRun StartMealPlanApi(out string baseUrl)
