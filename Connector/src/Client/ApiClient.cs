@@ -240,13 +240,12 @@ public partial class ApiClient : ITargetSystemApiClient
             // throws.
             if (deserialized?.Templates != null)
             {
-                var templates = deserialized.Templates;
                 apiResponse = new ApiResponse<IEnumerable<T>>
                 {
                     IsSuccessful = apiResponse.IsSuccessful,
                     StatusCode = apiResponse.StatusCode,
                     RawResult = apiResponse.RawResult,
-                    Data = templates
+                    Data = deserialized.Templates
                 };
                 return apiResponse;
             }

@@ -4,7 +4,7 @@ using Galmeza.Connector.SDK.Client.ConnectionDefinitions.Attributes;
 namespace Connector.Connections;
 
 /// <summary>
-/// Connection settings entered per connection; ApiKey is the second-to-last flag set true, Username
+/// Connection settings entered per connection; both are required, and ApiKey is sensitive, Username
 /// not.
 /// </summary>
 [ConnectionDefinition("ApiKeyAuth", "")]
