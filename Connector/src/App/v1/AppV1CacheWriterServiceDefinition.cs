@@ -68,7 +68,7 @@ namespace Connector.App.v1
         }
         
         /// <summary>
-        /// Call this function to configure the service with data rader mappings and setting before it is run.
+        /// Call this function to configure the service with data reader mappings and settings before it is run.
         /// </summary>
         /// <param name="service">The readers service instance.</param>
         /// <param name="config">The cache writer configuration.</param>

@@ -53,6 +53,6 @@ public class MealPlanningDataReader(ILogger<MealPlanningDataReader> logger, ITar
         // Null or empty data ends the sequence without error and yields nothing.
         if (result.Data == null || !result.Data.Any()) { yield break; }
         
-        foreach (var dataObject in result.Data!) { yield return dataObject; }
+        foreach (var dataObject in result.Data) { yield return dataObject; }
     }
 }
