@@ -25,7 +25,7 @@ internal class LocalConnectivityClient : IConnectivityClient
     /// <summary>
     /// This is a relative path, so token files land under the process's current working directory.
     /// </summary>
-    private static readonly string _tokenDirectoryPathPath = "TokenStorage";
+    private static readonly string _tokenDirectoryPath = "TokenStorage";
     /// <summary>
     /// The authorize URL and the token egalmeza both send this URI, and the listener binds it on
     /// port 5000. The provider's registered redirect URI has to match it exactly.
@@ -109,7 +109,7 @@ internal class LocalConnectivityClient : IConnectivityClient
 
         // The file is named after the definition key, so connections that share a key share one
         // file. For example, key "crm" gives TokenStorage/crm.json.
-        var tokenFilePath = Path.Combine(_tokenDirectoryPathPath, connectionDefinition.DefinitionKey + ".json");
+        var tokenFilePath = Path.Combine(_tokenDirectoryPath, connectionDefinition.DefinitionKey + ".json");
 
         string tokenData = string.Empty;
 
@@ -177,7 +177,7 @@ internal class LocalConnectivityClient : IConnectivityClient
             });
         }
 
-        var tokenFilePath = Path.Combine(_tokenDirectoryPathPath, connectionDefinition.DefinitionKey + ".json");
+        var tokenFilePath = Path.Combine(_tokenDirectoryPath, connectionDefinition.DefinitionKey + ".json");
         // StoreToken merges this patch into the file, so fields the patch lacks stay on disk. The
         // response carries only the patch as sent, not the merged result.
         StoreToken(JsonSerializer.Serialize<JsonDocument>(persistRequest.TokenResponse), tokenFilePath);
@@ -325,23 +325,20 @@ internal class LocalConnectivityClient : IConnectivityClient
             // error body is never returned and stored as the token.
             var tokenResponse = await httpClient.SendAsync(tokenRequest);
             tokenResponse.EnsureSuccessStatusCode();
-            var tokenContent = await tokenResponse.Content.ReadAsStringAsync();
-
-            return tokenContent;
+            return await tokenResponse.Content.ReadAsStringAsync();
         }
     }
 
     private static string RetrieveToken(string tokenFilePath)
     {
-        var token = File.ReadAllText(tokenFilePath);
-        return token;
+        return File.ReadAllText(tokenFilePath);
     }
 
     private static void StoreToken(string token, string tokenFilePath)
     {
         // WriteAllText does not create missing directories.
-        if (!Directory.Exists(_tokenDirectoryPathPath))
-            Directory.CreateDirectory(_tokenDirectoryPathPath);
+        if (!Directory.Exists(_tokenDirectoryPath))
+            Directory.CreateDirectory(_tokenDirectoryPath);
 
         // If tokenFilePath exists, then we have a new token, otherwise we create a new file
         if (File.Exists(tokenFilePath))
