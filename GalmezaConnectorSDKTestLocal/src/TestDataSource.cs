@@ -94,13 +94,13 @@ namespace Galmeza.Connector.SDK.Test.Local
 
         public JsonSchema GetActionResponseSchema(ActionStatus outcomeStatus)
         {
-            var outcomeType = GetIActionInterface();
+            var actionInterface = GetIActionInterface();
             // IAction<,,> arguments are read by position: index 0 is the input, 1 the completed
             // outcome and 2 the failed outcome. Any other status maps to null and throws below.
             var outcomeInterfaceType = outcomeStatus switch
             {
-                ActionStatus.Failed => outcomeType.GenericTypeArguments[2],
-                ActionStatus.Successful => outcomeType.GenericTypeArguments[1],
+                ActionStatus.Failed => actionInterface.GenericTypeArguments[2],
+                ActionStatus.Successful => actionInterface.GenericTypeArguments[1],
                 _ => null,
             };
 
@@ -497,18 +497,18 @@ namespace Galmeza.Connector.SDK.Test.Local
 
             // The handler's generic argument must itself implement IAction<,,>. That closed
             // interface is what carries the input and outcome types used elsewhere.
-            var actionHandlerType2 = actionHandlerInterface.GenericTypeArguments.First();
+            var actionType = actionHandlerInterface.GenericTypeArguments.First();
 
-            var actionHandlerType3 = actionHandlerType2.GetInterfaces().SingleOrDefault(i =>
+            var actionInterface = actionType.GetInterfaces().SingleOrDefault(i =>
                 i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IAction<,,>)
             );
 
-            if (actionHandlerType3 == null)
+            if (actionInterface == null)
             {
                 throw new Exception("Action Handler's generic type does not implement. IAction<>");
             }
 
-            return actionHandlerType3;
+            return actionInterface;
         }
 
         private IConnectorServiceDefinition GetModuleServiceDefinition()
@@ -523,10 +523,10 @@ namespace Galmeza.Connector.SDK.Test.Local
             };
         }
 
-        private (IConnectorServiceDefinition cacheWriterService, IConnectorServiceDefinition actionProcesor) GetModuleServices()
+        private (IConnectorServiceDefinition cacheWriterService, IConnectorServiceDefinition actionProcessor) GetModuleServices()
         {
 
-            IConnectorServiceDefinition actionProcessorDefintion = null;
+            IConnectorServiceDefinition actionProcessorDefinition = null;
             IConnectorServiceDefinition cacheWriterDefinition = null;
 
             var serviceDefinitions = _connectorServiceProvider.GetDefinitionsByModule(_commandLineOptions.ModuleId);
@@ -538,7 +538,7 @@ namespace Galmeza.Connector.SDK.Test.Local
                 // exist, the last one wins.
                 if (serviceType.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IActionHandlerServiceDefinition<>)))
                 {
-                    actionProcessorDefintion = serviceDefinition;
+                    actionProcessorDefinition = serviceDefinition;
                     continue;
                 }
 
@@ -548,7 +548,7 @@ namespace Galmeza.Connector.SDK.Test.Local
                 }
             }
 
-            return (cacheWriterDefinition, actionProcessorDefintion);
+            return (cacheWriterDefinition, actionProcessorDefinition);
         }
 
         private Type GetServiceConfigurationType()
