@@ -221,15 +221,15 @@ namespace Galmeza.Connector.SDK.Test.Local
             var filePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, TestSettingsFile);
             File.WriteAllText(filePath, JsonSerializer.Serialize(_testSettingsNode, DefaultSerializerOptions));
 
-            var aDir = Directory.GetParent(filePath);
+            var directory = Directory.GetParent(filePath);
             // Walks up from that directory to the first folder named "bin" and treats its parent
             // as the project root. The copy there is only overwritten if it already exists, and
             // the walk stops at the first "bin" found whether or not a write happens.
-            while (aDir != null)
+            while (directory != null)
             {
-                if (aDir?.Name == "bin")
+                if (directory?.Name == "bin")
                 {
-                    var projectLocation = Path.Combine(aDir.Parent.FullName, TestSettingsFile);
+                    var projectLocation = Path.Combine(directory.Parent.FullName, TestSettingsFile);
                     if (!File.Exists(projectLocation))
                     {
                         break;
@@ -240,7 +240,7 @@ namespace Galmeza.Connector.SDK.Test.Local
                     break;
                 }
 
-                aDir = aDir.Parent;
+                directory = directory.Parent;
             }
         }
 
