@@ -256,8 +256,7 @@ namespace Galmeza.Connector.SDK.Test.Local
 
         public string GetServiceName()
         {
-            var serviceDef = GetModuleServiceDefinition();
-            return serviceDef.GetServiceName(_connectorDefinition);
+            return GetModuleServiceDefinition().GetServiceName(_connectorDefinition);
         }
 
         /// <summary>
@@ -578,7 +577,7 @@ namespace Galmeza.Connector.SDK.Test.Local
 
             // Only a cache writer definition can supply a default key resolver.
             // Action-processor-only modules get null and fall back to attribute keys alone.
-            var cacheWriterService = (IConnectorServiceDefinition)GetModuleServices().cacheWriterService;
+            var cacheWriterService = GetModuleServices().cacheWriterService;
             if (cacheWriterService == null)
             {
                 _logger.LogWarning("No cache writer service could be resolved, so no default key resolver will be found");
@@ -599,8 +598,7 @@ namespace Galmeza.Connector.SDK.Test.Local
             // ICacheWriterServiceDefinition<T>, so the strongly typed
             // ConfigureChangeDetectorProvider can be called on a definition known here only as
             // IConnectorServiceDefinition.
-            var result = generic.Invoke(this, [cacheWriterService]) as DataObjectKey;
-            return result;
+            return generic.Invoke(this, [cacheWriterService]) as DataObjectKey;
         }
 
         /// <summary>
@@ -716,8 +714,7 @@ namespace Galmeza.Connector.SDK.Test.Local
 
             // The active connection is matched to an entry by comparing its definitionKey as text,
             // and the first match wins. AsArray throws if "connections" is not a JSON array.
-            var connection = connectionSettings.AsArray().FirstOrDefault(x => Convert.ToString(x["definitionKey"]) == defaultConnection.ToString());
-            return connection;
+            return connectionSettings.AsArray().FirstOrDefault(x => Convert.ToString(x["definitionKey"]) == defaultConnection.ToString());
         }
 
         public ConnectionDefinitionType? GetConnectionType()
@@ -736,9 +733,7 @@ namespace Galmeza.Connector.SDK.Test.Local
 
             // Enum.Parse is case-sensitive here and throws on a name that is not a
             // ConnectionDefinitionType member.
-            var val = Enum.Parse<ConnectionDefinitionType>(connectionDefinitionTypeToken.ToString());
-
-            return val;
+            return Enum.Parse<ConnectionDefinitionType>(connectionDefinitionTypeToken.ToString());
         }
 
         public ConnectionContainer GetConnectionDefinitionsValuesJson()
