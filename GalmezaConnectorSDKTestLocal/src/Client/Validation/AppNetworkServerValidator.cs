@@ -251,10 +251,10 @@ public class AppNetworkServerValidator : IAppNetworkServerValidator
         }
 
         // SingleOrDefault throws if two data object keys share the same UrlPart.
-        var datObjectKey = _testDataSource.GetDataObjectKeys(syncContext.DataObjectKey)
+        var dataObjectKey = _testDataSource.GetDataObjectKeys(syncContext.DataObjectKey)
             .SingleOrDefault(x => x.UrlPart == dataObjectKeyCode);
 
-        if (datObjectKey == null && dataObjectKeyCode != "__velrilin")
+        if (dataObjectKey == null && dataObjectKeyCode != "__velrilin")
         {
             response = new SyncedItemResponse()
             {
@@ -280,7 +280,7 @@ public class AppNetworkServerValidator : IAppNetworkServerValidator
         
         // The segment count after the prefix must equal the property count, so "sku/A1" fits one
         // property and "sku/A1/7" fits two.
-        if (datObjectKey != null && datObjectKey.PropertyNames.Length != syncOperation.Key.Split('/').Length - 1)
+        if (dataObjectKey != null && dataObjectKey.PropertyNames.Length != syncOperation.Key.Split('/').Length - 1)
         {
             response = new SyncedItemResponse
             {
@@ -290,7 +290,7 @@ public class AppNetworkServerValidator : IAppNetworkServerValidator
                 Error = new SyncItemError
                 {
                     Code = 400,
-                    Message = $"Not all properties supplied for key {datObjectKey.UrlPart}: {string.Join(", ", datObjectKey.PropertyNames)}"
+                    Message = $"Not all properties supplied for key {dataObjectKey.UrlPart}: {string.Join(", ", dataObjectKey.PropertyNames)}"
                 }
             };
 
@@ -455,10 +455,10 @@ public class AppNetworkServerValidator : IAppNetworkServerValidator
         // This method runs before any payload handling, so for deletes this is the first place the
         // key's prefix is read.
         var dataObjectKeyCode = syncOperation.Key.Split("/").FirstOrDefault();
-        var datObjectKey = dataObjectKeys.FirstOrDefault(f => f.UrlPart == dataObjectKeyCode);
+        var dataObjectKey = dataObjectKeys.FirstOrDefault(f => f.UrlPart == dataObjectKeyCode);
         
         // Validate Key
-        if (datObjectKey == null)
+        if (dataObjectKey == null)
         {
             response = new SyncedItemResponse
             {
@@ -491,19 +491,19 @@ public class AppNetworkServerValidator : IAppNetworkServerValidator
 
         for (int i = 0; i < keyParts.Length; i++)
         {
-            var value = ConvertKeyValueToType(schema, datObjectKey, keyParts, i);
+            var value = ConvertKeyValueToType(schema, dataObjectKey, keyParts, i);
 
-            lookupKeys.Add((datObjectKey.PropertyNames[i], value));
+            lookupKeys.Add((dataObjectKey.PropertyNames[i], value));
         }
 
         var keys =
             new Dictionary<string, IEnumerable<(string propertyName, object propertyValue)>>()
             {
-                { datObjectKey.UrlPart, lookupKeys }
+                { dataObjectKey.UrlPart, lookupKeys }
             };
 
         // Blocks on the async lookup because the out parameter keeps this method synchronous.
-        var dictionary = _cacheRepository.ExecuteOperation(new LookupByKeysOperation()
+        var lookupResponse = _cacheRepository.ExecuteOperation(new LookupByKeysOperation()
         {
             PartitionKey = syncContext.PartitionKey,
             DataObjectId = syncContext.DataObjectId,
@@ -512,8 +512,8 @@ public class AppNetworkServerValidator : IAppNetworkServerValidator
         }).GetAwaiter().GetResult() as CacheRepositoryResponse<IEnumerable<CacheRecord>>;
 
         // Decided to return a 200 to make it an idempotent operation, else return a 404
-        if (dictionary is not { Successful: true, Data: not null } ||
-            !dictionary.Data.Any())
+        if (lookupResponse is not { Successful: true, Data: not null } ||
+            !lookupResponse.Data.Any())
         {
             response = new SyncedItemResponse
             {
@@ -528,7 +528,7 @@ public class AppNetworkServerValidator : IAppNetworkServerValidator
 
         // Loads the stored record so the later schema skip, the lookup and the cache delete all
         // work from the cached data.
-        syncOperation.Data = JsonDocument.Parse(dictionary.Data.First().Data);
+        syncOperation.Data = JsonDocument.Parse(lookupResponse.Data.First().Data);
         return false;
     }
     
