@@ -4,7 +4,7 @@ using PELNERIX.Hosting;
 using PELNERIX.Hosting.Client.AppNetworkExplorer.Models;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
-using Query = Galmeza.Connector.SDK.Client.AppNetwork;
+using AppNetwork = Galmeza.Connector.SDK.Client.AppNetwork;
 
 namespace Galmeza.Connector.SDK.Test.Local.Client.Cache;
 
@@ -242,7 +242,7 @@ public class SqliteCacheRepository : ICacheRepository
         {
             return new CacheRepositoryResponse
             {
-                Operation = Query.UpdateOperation.Delete.ToString(),
+                Operation = AppNetwork.UpdateOperation.Delete.ToString(),
                 StatusCode = 404,
                 Successful = false
             };
@@ -252,7 +252,7 @@ public class SqliteCacheRepository : ICacheRepository
 
         await connection.ExecuteScalarAsync(CreateTableQuery);
 
-        var affectedRows = await connection.ExecuteAsync(DeleteRecordQuery, new
+        var recordDeleted = await connection.ExecuteAsync(DeleteRecordQuery, new
         {
             Id = operation.Id.ToUpper(),
             operation.DataObjectId,
@@ -261,9 +261,9 @@ public class SqliteCacheRepository : ICacheRepository
 
         return new CacheRepositoryResponse
         {
-            Operation = Query.UpdateOperation.Delete.ToString(),
-            StatusCode = affectedRows ? 200 : 404,
-            Successful = affectedRows
+            Operation = AppNetwork.UpdateOperation.Delete.ToString(),
+            StatusCode = recordDeleted ? 200 : 404,
+            Successful = recordDeleted
         };
     }
 
@@ -281,7 +281,7 @@ public class SqliteCacheRepository : ICacheRepository
         {
             return new CacheRepositoryResponse
             {
-                Operation = Query.UpdateOperation.Update.ToString(),
+                Operation = AppNetwork.UpdateOperation.Update.ToString(),
                 StatusCode = 404,
                 Successful = false
             };
@@ -304,7 +304,7 @@ public class SqliteCacheRepository : ICacheRepository
             });
         return new CacheRepositoryResponse
         {
-            Operation = Query.UpdateOperation.Update.ToString(),
+            Operation = AppNetwork.UpdateOperation.Update.ToString(),
             StatusCode = 200,
             Successful = true
         };
@@ -333,7 +333,7 @@ public class SqliteCacheRepository : ICacheRepository
             });
         return new CacheRepositoryResponse<Guid>
         {
-            Operation = Query.UpdateOperation.Insert.ToString(),
+            Operation = AppNetwork.UpdateOperation.Insert.ToString(),
             StatusCode = 200,
             Successful = true,
             Data = id
