@@ -69,7 +69,7 @@ public class ServiceRunner : GenericServiceRunner
         serviceDefinition.ConfigureServiceDependencies(this.ServiceCollection, HostContext.GetServiceConfig().Configuration);
         // Registered last, so single-instance resolution of IChangeDetectorFactory returns this
         // type even if an earlier registration added another.
-        this.ServiceCollection.AddSingleton<IChangeDetectorFactory, SqlliteChangeDetectorFactory>();
+        this.ServiceCollection.AddSingleton<IChangeDetectorFactory, SqliteChangeDetectorFactory>();
         await this.RunServiceAsync(serviceDefinition, cancellationToken);
     }
 

@@ -6,11 +6,11 @@ using Galmeza.Connector.SDK.Hosting.Configuration;
 
 namespace Galmeza.Connector.SDK.CacheWriter;
 
-public class SqlliteChangeDetectorFactory : IChangeDetectorFactory
+public class SqliteChangeDetectorFactory : IChangeDetectorFactory
 {
 	private IHostContext _hostContext;
 
-	public SqlliteChangeDetectorFactory(IHostContext hostContext)
+	public SqliteChangeDetectorFactory(IHostContext hostContext)
 	{
 		_hostContext = hostContext;
 	}
