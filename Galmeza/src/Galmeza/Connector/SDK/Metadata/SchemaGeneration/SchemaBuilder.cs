@@ -18,7 +18,7 @@ public class SchemaBuilder : ISchemaBuilder
     public SchemaBuilder()
     {
         // Registers generators in a shared registry, so every new instance registers them again.
-        GeneratorRegistry.Register(new DateTimeOffSetSchemaGenerator());
+        GeneratorRegistry.Register(new DateTimeOffsetSchemaGenerator());
         GeneratorRegistry.Register(new EnumSchemaGenerator());
         GeneratorRegistry.Register(new LongSchemaGenerator());
         GeneratorRegistry.Register(new DateOnlySchemaGenerator());

@@ -9,7 +9,7 @@ namespace Galmeza.Connector.SDK.Metadata.SchemaGeneration;
 /// <summary>
 /// Describes DateTimeOffset as a JSON string in the "date-time" format.
 /// </summary>
-public class DateTimeOffSetSchemaGenerator : ISchemaGenerator
+public class DateTimeOffsetSchemaGenerator : ISchemaGenerator
 {
     public void AddConstraints(SchemaGenerationContextBase context)
     {
