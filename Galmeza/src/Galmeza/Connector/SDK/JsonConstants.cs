@@ -20,7 +20,7 @@ public static class JsonConstants
     /// <summary>
     /// Null properties are left out when writing.
     /// </summary>
-    public static JsonSerializerOptions WriterIgnoreNullSeriailzerOptions { get; } = new()
+    public static JsonSerializerOptions WriterIgnoreNullSerializerOptions { get; } = new()
     {
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
     };

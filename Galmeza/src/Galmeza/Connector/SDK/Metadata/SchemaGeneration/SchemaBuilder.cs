@@ -95,11 +95,11 @@ public class SchemaBuilder : ISchemaBuilder
     {
         HashSet<Type> visited = [];
         Stack<Type> stack = [];
-        var hasCicularReference = WalkAllProperties(type, visited, stack);
+        var hasCircularReference = WalkAllProperties(type, visited, stack);
         // Unsupported types get into visited only when a walk reaches them, so one hidden behind
         // an early cycle exit may go unreported.
         var unsupportedTypes = visited.Where(a => _unsupportedTypes.Contains(a)).ToArray();
-        return (hasCicularReference, unsupportedTypes.Length > 0, unsupportedTypes);
+        return (hasCircularReference, unsupportedTypes.Length > 0, unsupportedTypes);
     }
 
     /// <summary>
