@@ -90,19 +90,19 @@ public class SqliteObjectChangeDetector : IObjectChangeDetector, IDisposable
 		{
 			// Only results produced by this same instance are accepted; anything else throws
 			// before any row changes.
-			if (result is not SqliteChangeDetectionResult syncFiltRecord || syncFiltRecord.ChangeDetectorInstanceHash != GetHashCode())
+			if (result is not SqliteChangeDetectionResult sqliteResult || sqliteResult.ChangeDetectorInstanceHash != GetHashCode())
 			{
 				throw new InvalidOperationException("The provided change detection result is not tracked by this instance of SqliteObjectChangeDetector.");
 			}
 
 			var typeName = Options.TypeName;
 
-			if (syncFiltRecord.IsTracked)
+			if (sqliteResult.IsTracked)
 			{
-				if (syncFiltRecord.Type == ChangeDetectionResultType.Deleted)
+				if (sqliteResult.Type == ChangeDetectionResultType.Deleted)
 				{
 					connection.Execute($"DELETE FROM {HashTableName} WHERE TypeName = @TypeName AND ObjectIdentifier = @ObjectIdentifier",
-						new { TypeName = typeName, ObjectIdentifier = syncFiltRecord.UniqueValue }, transaction);
+						new { TypeName = typeName, ObjectIdentifier = sqliteResult.UniqueValue }, transaction);
 				}
 				else
 				{
