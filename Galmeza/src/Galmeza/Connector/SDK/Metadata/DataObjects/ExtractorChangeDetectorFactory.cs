@@ -23,13 +23,13 @@ public class ExtractorChangeDetectorFactory : Abstraction.Change.IChangeDetector
     /// </summary>
     public DataObjectKey? DefaultKeyResolver { get; set; }
 
-    private ExtractorChangeDetectorResolverOptions ExporterChangeDetectorResolverOptions { get; set; } = null!;
+    private ExtractorChangeDetectorResolverOptions ExtractorChangeDetectorResolverOptions { get; set; } = null!;
 
     /// <summary>
     /// Before CreateDefaultResolverOptions is called, this returns a fresh empty list each time.
     /// Items added to that list are lost.
     /// </summary>
-    public List<DataObjectKeyDefinition> ResolvedDataObjectKeys { get => ExporterChangeDetectorResolverOptions?.ResolvedDataObjectKeys ?? new List<DataObjectKeyDefinition>(); }
+    public List<DataObjectKeyDefinition> ResolvedDataObjectKeys { get => ExtractorChangeDetectorResolverOptions?.ResolvedDataObjectKeys ?? new List<DataObjectKeyDefinition>(); }
     /// <summary>
     /// Builds its context entirely from default-constructed objects, so the provider carries no
     /// real subscriber, service or configuration.
@@ -51,7 +51,7 @@ public class ExtractorChangeDetectorFactory : Abstraction.Change.IChangeDetector
             DefaultKeyResolver = defaultKeyResolver;
         }
         // The argument is passed through even when it is null, unlike DefaultKeyResolver above.
-        ExporterChangeDetectorResolverOptions = new(defaultKeyResolver);
-        return ExporterChangeDetectorResolverOptions;
+        ExtractorChangeDetectorResolverOptions = new(defaultKeyResolver);
+        return ExtractorChangeDetectorResolverOptions;
     }
 }
