@@ -101,13 +101,13 @@ public static class CacheWriterExtensions
 	/// </summary>
 	public static void RegisterPrimaryKeyForObject<TDataObject>(this IConnectorServiceDefinition serviceDefinition, IChangeDetectorResolverOptions options, ConnectorDefinition connector, string urlPart, params string[] propertyNames)
 	{
-		var type = NamingExtensions.DataObjectUrlPart(typeof(TDataObject));
-		options.ForDataObjectAt(connector, serviceDefinition.ModuleId, type, new DataObjectKey(urlPart, propertyNames, true));
+		var dataObjectUrlPart = NamingExtensions.DataObjectUrlPart(typeof(TDataObject));
+		options.ForDataObjectAt(connector, serviceDefinition.ModuleId, dataObjectUrlPart, new DataObjectKey(urlPart, propertyNames, true));
 	}
 
 	public static void RegisterAlternateKeyForObject<TDataObject>(this IConnectorServiceDefinition serviceDefinition, IChangeDetectorResolverOptions options, ConnectorDefinition connector, string urlPart, params string[] propertyNames)
 	{
-		var type = NamingExtensions.DataObjectUrlPart(typeof(TDataObject));
-		options.ForDataObjectAt(connector, serviceDefinition.ModuleId, type, new DataObjectKey(urlPart, propertyNames, false));
+		var dataObjectUrlPart = NamingExtensions.DataObjectUrlPart(typeof(TDataObject));
+		options.ForDataObjectAt(connector, serviceDefinition.ModuleId, dataObjectUrlPart, new DataObjectKey(urlPart, propertyNames, false));
 	}
 }

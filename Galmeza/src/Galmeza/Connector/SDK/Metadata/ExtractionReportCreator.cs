@@ -190,21 +190,21 @@ public class ExtractionReportCreator
             List<DefinitionOption>? options = new ();
             if (pi.PropertyType.IsEnum)
             {
-                foreach (var name in pi.PropertyType.GetEnumValues())
+                foreach (var value in pi.PropertyType.GetEnumValues())
                 {
-                    var def = Convert.ToInt32(name);
+                    var numericValue = Convert.ToInt32(value);
                     // The enum member with value 0 is left out of the options, so it is never
                     // offered as a choice. Convert.ToInt32 throws if an enum value does not fit in
                     // an int.
-                    if (def == 0)
+                    if (numericValue == 0)
                     {
                         continue;
                     }
                     
                     options.Add(new DefinitionOption
                     {
-                        Label = pi.PropertyType.GetEnumName(name) ?? "",
-                        Value = name
+                        Label = pi.PropertyType.GetEnumName(value) ?? "",
+                        Value = value
                     });
                 }
             }
@@ -238,11 +238,11 @@ public class ExtractionReportCreator
 
         foreach (var type in types)
         {
-            var inputType = type.GetInterfaces()
+            var configType = type.GetInterfaces()
                 .Single(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IActionHandlerServiceDefinition<>))
                 .GetGenericArguments().First();
 
-            // Each definition is created with its parameterless constructor, and a fresh input
+            // Each definition is created with its parameterless constructor, and a fresh config
             // instance is passed to ConfigureService. The extractor service can then record
             // handlers without a running host.
             var serviceDef = Activator.CreateInstance(type);
@@ -256,7 +256,7 @@ public class ExtractionReportCreator
             {
                 // If the type has no public ConfigureService method, the call is skipped silently
                 // and the type adds nothing.
-                type.GetMethod("ConfigureService")?.Invoke(serviceDef, [actionHandlerService, Activator.CreateInstance(inputType)]);
+                type.GetMethod("ConfigureService")?.Invoke(serviceDef, [actionHandlerService, Activator.CreateInstance(configType)]);
             }
             catch (Exception e)
             {
@@ -278,7 +278,7 @@ public class ExtractionReportCreator
 
         foreach (var type in types)
         {
-            var recordType = type.GetInterfaces()
+            var configType = type.GetInterfaces()
                 .Single(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(ICacheWriterServiceDefinition<>))
                 .GetGenericArguments().First();
 
@@ -291,7 +291,7 @@ public class ExtractionReportCreator
 
             try
             {
-                type.GetMethod("ConfigureService")?.Invoke(serviceDef, [readersService, Activator.CreateInstance(recordType)]);
+                type.GetMethod("ConfigureService")?.Invoke(serviceDef, [readersService, Activator.CreateInstance(configType)]);
             }
             catch (Exception e)
             {
