@@ -102,8 +102,6 @@ public static class NamingExtensions
             !source.EndsWith(target, StringComparison.OrdinalIgnoreCase))
             return source;
 
-        var result = source;
-        var targetLength = target.Length;
-        return result[..^targetLength];
+        return source[..^target.Length];
     }
 }

@@ -52,8 +52,7 @@ public static class CacheWriterExtensions
 
 	public static IChangeDetectorResolverOptions CreateProviderOptionsWithDefaultIdKey(this IChangeDetectorFactory factory)
 	{
-		var key = new DefaultDataObjectKey();
-		return factory.CreateDefaultResolverOptions(key);
+		return factory.CreateDefaultResolverOptions(new DefaultDataObjectKey());
 	}
 
 	/// <summary>
@@ -61,8 +60,7 @@ public static class CacheWriterExtensions
 	/// </summary>
 	public static IChangeDetectorResolverOptions CreateProviderOptionsWithPropertyKey(this IChangeDetectorFactory factory, params string[] propertyNames)
 	{
-		var key = new DataObjectKey("id", propertyNames, true);
-		return factory.CreateDefaultResolverOptions(key);
+		return factory.CreateDefaultResolverOptions(new DataObjectKey("id", propertyNames, true));
 	}
 
 	/// <summary>

@@ -428,14 +428,12 @@ public class ExtractionReportCreator
         {
             // The generic argument becomes the service's configuration type. For example,
             // ICacheWriterServiceDefinition<Foo> gives Foo.
-            var def = cacheWrite.GetGenericArguments().First();
-            return (ServiceType.CacheWriter, def);
+            return (ServiceType.CacheWriter, cacheWrite.GetGenericArguments().First());
         }
 
         if (action != null)
         {
-            var def = action.GetGenericArguments().First();
-            return (ServiceType.ActionProcessor, def);
+            return (ServiceType.ActionProcessor, action.GetGenericArguments().First());
         }
 
         return null;

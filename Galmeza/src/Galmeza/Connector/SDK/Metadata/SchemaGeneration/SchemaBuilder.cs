@@ -35,14 +35,12 @@ public class SchemaBuilder : ISchemaBuilder
 
     public JsonDocument GetJsonSchema(Type objectType)
     {
-        var schema = GetJsonSchemaObject(objectType);
-        return schema.ToJsonDocument();
+        return GetJsonSchemaObject(objectType).ToJsonDocument();
     }
 
     public JsonSchema GetJsonSchemaObject(Type objectType)
     {
-        var schemaBuilder = new JsonSchemaBuilder().FromType(objectType, _config);
-        return schemaBuilder.Build();
+        return new JsonSchemaBuilder().FromType(objectType, _config).Build();
     }
 
     /// <summary>

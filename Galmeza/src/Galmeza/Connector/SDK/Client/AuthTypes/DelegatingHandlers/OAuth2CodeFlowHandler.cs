@@ -44,9 +44,7 @@ public class OAuth2CodeFlowHandler : DelegatingHandler
             // Force-refreshes the token and sets the new bearer header before the single retry.
             await InitializeToken(request, cancellationToken, true);
 
-            var retryResponse = await base.SendAsync(request, cancellationToken);
-
-            return retryResponse;
+            return await base.SendAsync(request, cancellationToken);
         }
 
         return response;
