@@ -36,20 +36,20 @@ internal static class TokenStorageExtensions
 
     public static async Task PersistToken(this IConnectivityClient client, JsonDocument token, Guid connectionId, string lockKey, bool usePatch = false, CancellationToken cancellationToken = default)
     {
-        var distributedToken = usePatch
+        var persistResponse = usePatch
             ? await client.PatchToken(connectionId, new TokenRequest { LockKey = lockKey, TokenResponse = token }, cancellationToken)
             : await client.StoreToken(connectionId, new TokenRequest { LockKey = lockKey, TokenResponse = token }, cancellationToken);
 
-        if (distributedToken.Data == null)
+        if (persistResponse.Data == null)
         {
-            throw new Exception($"Token Storage API returned a failed response {distributedToken.StatusCode}");
+            throw new Exception($"Token Storage API returned a failed response {persistResponse.StatusCode}");
         }
 
         // A 423 is tolerated silently: another worker holds the lock and is presumed to persist
         // the token. Other failures throw.
-        if (distributedToken.Data.IsLocked == false && distributedToken.Successful == false)
+        if (persistResponse.Data.IsLocked == false && persistResponse.Successful == false)
         {
-            throw new Exception($"Token persistence failed ({distributedToken.StatusCode}.");
+            throw new Exception($"Token persistence failed ({persistResponse.StatusCode}.");
         }
     }
 
