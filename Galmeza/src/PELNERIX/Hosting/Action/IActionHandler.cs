@@ -1,29 +1,8 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Runtime.Serialization;
 using System.Text.Json;
 using PELNERIX.Hosting.SystemInterface;
 
-// ReSharper disable InconsistentNaming
-
 namespace PELNERIX.Hosting.Action
 {
-    /// <summary>
-    ///     Status of an action
-    /// </summary>
-
-    [SuppressMessage("ReSharper", "InconsistentNaming")]
-    public enum ActionStatus
-    {
-        /// <summary>
-        /// Numeric values step through the lifecycle and match the JobStatus numbers for Queued,
-        /// Failed and the final success state.
-        /// </summary>
-        [EnumMember(Value = "Queued")] Queued = 5,
-        [EnumMember(Value = "Processing")] Processing = 10,
-        [EnumMember(Value = "Failed")] Failed = 20,
-        [EnumMember(Value = "Successful")] Successful = 30
-    }
-
     /// <summary>
     /// Implemented by each registered handler; the outcome it returns drives closeout and cache
     /// syncing.
