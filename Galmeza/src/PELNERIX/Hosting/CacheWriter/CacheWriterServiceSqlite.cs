@@ -308,7 +308,7 @@ namespace PELNERIX.Hosting.CacheWriter
                 if (fixSqlCorruptionIfHappens)
                 {
                     _logger.LogInformation("Attempting to fix corruption for data object {DataObjectPath}", readerInfo.DataObjectPath);
-                    var success = FixSqlLite(readerInfo);
+                    var success = FixSqlite(readerInfo);
                     if (!success)
                     {
                         _telemetryClient.SendTelemetryMetric(SqliteCorruptionMetricName, _hostContext, readerInfo);
@@ -392,7 +392,7 @@ namespace PELNERIX.Hosting.CacheWriter
         /// only when that check fails. Returns false only if the check still fails after the
         /// repair.
         /// </summary>
-        private bool FixSqlLite(DataReaderInfo readerInfo)
+        private bool FixSqlite(DataReaderInfo readerInfo)
         {
             _logger.LogInformation("Starting SQLite corruption fix for {DataObjectPath}", readerInfo.DataObjectPath);
             var sqliteDbAccessor = new SqliteDbAccessor(new SqliteDatabaseOptions(Extensions.GetDatabasePath(readerInfo.DataObjectPath, _hostContext)));
