@@ -405,14 +405,14 @@ public static class Extensions
     }
 
     /// <summary>
-    /// Never throws. On failure, resultJObject and exception come back as null despite their
+    /// Never throws. On failure, document and exception come back as null despite their
     /// non-nullable types. The caller owns the returned JsonDocument, which is IDisposable.
     /// </summary>
-    public static bool TryJsonParse(this string json, out JsonDocument resultJObject, out Exception exception)
+    public static bool TryJsonParse(this string json, out JsonDocument document, out Exception exception)
     {
         try
         {
-            resultJObject = JsonDocument.Parse(json);
+            document = JsonDocument.Parse(json);
             exception = null!;
             return true;
         }
@@ -420,15 +420,15 @@ public static class Extensions
         catch (Exception e)
         {
             exception = e;
-            resultJObject = null!;
+            document = null!;
             return false;
         }
     }
 
 
-    public static bool TryJsonParse(this string json, out JsonDocument resultJObject)
+    public static bool TryJsonParse(this string json, out JsonDocument document)
     {
-        return TryJsonParse(json, out resultJObject, out _);
+        return TryJsonParse(json, out document, out _);
     }
 
     public static bool TryJsonParse(this string json)
