@@ -45,7 +45,7 @@ public static class Extensions
 {
     /// <summary>
     /// Sets up Serilog for a service run with console output as rendered compact JSON, and always
-    /// adds the HTTP log-shipping sink. LogIngressUrl must therefore be set, because the shown code
+    /// adds the HTTP log-shipping sink. LogIngressUrl must therefore be set, because this method
     /// does not check it for null or blank.
     /// </summary>
     public static void ConfigureServiceRunFormattedLogging(
@@ -53,7 +53,7 @@ public static class Extensions
         IHostContext hostContext,
         IOptions<LoggingOptions> loggingOptions)
     {
-        // An unparsable or missing Verbosity falls back to Warning. ConfigurationRunService's
+        // An unparsable or missing Verbosity falls back to Warning. The run configuration JSON's
         // Logging:Verbosity, parsed below, overrides both this fallback and the options value.
         if (!Enum.TryParse(loggingOptions.Value.Verbosity, out LogEventLevel topLevelVerbosity))
             topLevelVerbosity = LogEventLevel.Warning;
