@@ -468,27 +468,27 @@ public class ActionHandlerService : IConnectorService
             // just log for now
         }
 
-        var request = await _appNetworkClient.CloseoutAction(actionInstance.Id, outcome, _hostContext.GetServiceRunRequest().JobId.ToString(), _useNewtonsoft, skipSchemaValidation, _cancellationToken).ConfigureAwait(false);
+        var response = await _appNetworkClient.CloseoutAction(actionInstance.Id, outcome, _hostContext.GetServiceRunRequest().JobId.ToString(), _useNewtonsoft, skipSchemaValidation, _cancellationToken).ConfigureAwait(false);
 
-        string foundContent;
-        if (request.IsSuccessStatusCode)
+        string responseBody;
+        if (response.IsSuccessStatusCode)
         {
             _logger.LogInformation("Action with ID {ActionInstance} closed as {RequestStatus}", actionInstance.Id, outcome.Status);
             // Body is null on success; callers read it only on failure.
-            return (true, (int)request.StatusCode, null);
+            return (true, (int)response.StatusCode, null);
         }
 
         try
         {
-            foundContent = await request.Content.ReadAsStringAsync(_cancellationToken).ConfigureAwait(false);
+            responseBody = await response.Content.ReadAsStringAsync(_cancellationToken).ConfigureAwait(false);
         }
         catch (Exception e)
         {
             _logger.LogError(e, "An error occurred when getting the failed response body");
-            foundContent = "<Error getting response>";
+            responseBody = "<Error getting response>";
         }
 
-        return (false, (int)request.StatusCode, foundContent);
+        return (false, (int)response.StatusCode, responseBody);
     }
 
     /// <summary>
