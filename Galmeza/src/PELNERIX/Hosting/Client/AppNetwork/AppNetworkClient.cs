@@ -226,22 +226,22 @@ public class AppNetworkClient : IAppNetworkClient
         if (useNewtonsoft)
         {
             var requestBodyString = Newtonsoft.Json.JsonConvert.SerializeObject(outcome);
-            var scriptResponseModel =
+            var requestContent =
                 new StringContent(requestBodyString, Encoding.UTF8, MediaTypeNames.Application.Json);
-            scriptResponseModel.Headers.Add("x-context-service-runner-job-id", jobId);
+            requestContent.Headers.Add("x-context-service-runner-job-id", jobId);
             return await _httpClient
-                .PutAsync($"appnetwork/actions/{actionInstanceId}{skipSchemaValidationQueryParameter}", scriptResponseModel,
+                .PutAsync($"appnetwork/actions/{actionInstanceId}{skipSchemaValidationQueryParameter}", requestContent,
                     cancellationToken)
                 .ConfigureAwait(false);
         }
         else
         {
             var requestBodyString = JsonSerializer.Serialize(outcome);
-            var scriptResponseModel =
+            var requestContent =
                 new StringContent(requestBodyString, Encoding.UTF8, MediaTypeNames.Application.Json);
-            scriptResponseModel.Headers.Add("x-context-service-runner-job-id", jobId);
+            requestContent.Headers.Add("x-context-service-runner-job-id", jobId);
             return await _httpClient
-                .PutAsync($"appnetwork/actions/{actionInstanceId}{skipSchemaValidationQueryParameter}", scriptResponseModel,
+                .PutAsync($"appnetwork/actions/{actionInstanceId}{skipSchemaValidationQueryParameter}", requestContent,
                     cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -260,22 +260,22 @@ public class AppNetworkClient : IAppNetworkClient
         {
             var requestBodyString = Newtonsoft.Json.JsonConvert.SerializeObject(input);
 
-            var scriptResponseModel =
+            var requestContent =
                 new StringContent(requestBodyString, Encoding.UTF8, MediaTypeNames.Application.Json);
 
 
             response = await _httpClient
-                .PostAsync(requestUrl, scriptResponseModel, cancellationToken).ConfigureAwait(false);
+                .PostAsync(requestUrl, requestContent, cancellationToken).ConfigureAwait(false);
         }
         else
         {
             var requestBodyString = JsonSerializer.Serialize(input);
 
-            var scriptResponseModel =
+            var requestContent =
                 new StringContent(requestBodyString, Encoding.UTF8, MediaTypeNames.Application.Json);
 
             response = await _httpClient
-                .PostAsync(requestUrl, scriptResponseModel, cancellationToken).ConfigureAwait(false);
+                .PostAsync(requestUrl, requestContent, cancellationToken).ConfigureAwait(false);
         }
 
         return new WrappedHttpResponse<QueueActionResponse>
