@@ -149,7 +149,7 @@ public class CacheWriterService
 
             await _appNetworkClient.SyncChanges(
                 _hostContext.GetSubscriber().UrlPart,
-                (DataObjectPath)readerInfo.DataObjectPath.ToString(),
+                readerInfo.DataObjectPath,
                 operations,
                 OperationOrigin.PartnerApp,
                 false,
@@ -256,7 +256,7 @@ public class CacheWriterService
             // Called for every batch, including when updatedData is empty because nothing changed.
             await _appNetworkClient.SyncChanges(
                 _hostContext.GetSubscriber().UrlPart,
-                (DataObjectPath)readerInfo.DataObjectPath.ToString(),
+                readerInfo.DataObjectPath,
                 updatedData,
                 OperationOrigin.PartnerApp,
                 false,
@@ -296,7 +296,7 @@ public class CacheWriterService
 
             await _appNetworkClient.SyncChanges(
                 _hostContext.GetSubscriber().UrlPart,
-                (DataObjectPath)readerInfo.DataObjectPath.ToString(),
+                readerInfo.DataObjectPath,
                 deletedSyncOperations,
                 OperationOrigin.PartnerApp,
                 false,
