@@ -178,9 +178,7 @@ public class ContextBuilder : IContextBuilder
             throw new Exception($"Failed to get service from Portal API ({serviceResponse.StatusCode})");
         }
 
-        var hostContext = new HostContext(subscriberResponse.Data, serviceConfigResponse.Data, systemConfigResponse.Data, systemResponse.Data, serviceResponse.Data, serviceRunRequestResponse.Data, serviceCollection);
-        
-        return hostContext;
+        return new HostContext(subscriberResponse.Data, serviceConfigResponse.Data, systemConfigResponse.Data, systemResponse.Data, serviceResponse.Data, serviceRunRequestResponse.Data, serviceCollection);
     }
     /// <summary>
     /// Resolves the connection from a connector registration and job; a failure throws with the

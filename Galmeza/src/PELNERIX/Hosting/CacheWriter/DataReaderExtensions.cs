@@ -14,13 +14,12 @@ namespace PELNERIX.Hosting.CacheWriter
         /// </summary>
         public static string GetFriendlyTypeName(this IDataReaderBase dataReader)
         {
-            var name = dataReader switch
+            return dataReader switch
             {
                 IDataReader dr => "Legacy",
                 IAsyncDataReader dr => "Asynchronous",
                 _ => throw new NotImplementedException("Data Reader Type not supported.")
             };
-            return name;
         }
     }
 }

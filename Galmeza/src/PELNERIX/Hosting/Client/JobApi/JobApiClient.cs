@@ -51,14 +51,12 @@ public class JobApiClient: IJobApiClient
     public async Task<WrappedHttpResponse> SetJobStatus(Guid jobId, SetJobStatusRequest statusRequest, CancellationToken cancellationToken = default)
     {
         var response = await _httpClient.PostAsJsonAsync($"v1/job-requests/{jobId}/status", statusRequest, cancellationToken).ConfigureAwait(false);
-        var apiResponse = new WrappedHttpResponse()
+        return new WrappedHttpResponse()
         {
             StatusCode = (int)response.StatusCode,
             Successful = response.IsSuccessStatusCode,
             RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
         };
-
-        return apiResponse;
     }
 }
 

@@ -262,8 +262,7 @@ namespace PELNERIX.Hosting.Client.PortalApi
                 Description = description,
                 Configuration = configuration
             };
-            var response = await _httpClient.PostAsJsonAsync($"api/ServiceConfigurations/{id}/v2", saveRequest, cancellationToken).ConfigureAwait(false);
-            return response;
+            return await _httpClient.PostAsJsonAsync($"api/ServiceConfigurations/{id}/v2", saveRequest, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -277,8 +276,7 @@ namespace PELNERIX.Hosting.Client.PortalApi
                 Id = id,
                 Configuration = configuration
             };
-            var response = await _httpClient.PostAsJsonAsync($"api/Systems/SaveConfiguration/v2", saveRequest, cancellationToken).ConfigureAwait(false);
-            return response;
+            return await _httpClient.PostAsJsonAsync($"api/Systems/SaveConfiguration/v2", saveRequest, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
