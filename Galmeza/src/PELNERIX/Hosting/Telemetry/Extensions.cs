@@ -11,12 +11,12 @@ public static class Extensions
     /// <summary>
     /// Throws if any id is null; RunService checks all four before calling it.
     /// </summary>
-    public static void SetServiceRunProperties(this TelemetryContext context, ServiceRunMessage runRequest)
+    public static void SetServiceRunProperties(this TelemetryContext context, ServiceRunMessage runMessage)
     {
-        context.SubscriberId = runRequest.SubscriberId.Value;
-        context.JobId = runRequest.JobId.Value;
-        context.ServiceId = runRequest.ServiceId.Value;
-        context.SystemId = runRequest.SystemId.Value;
+        context.SubscriberId = runMessage.SubscriberId.Value;
+        context.JobId = runMessage.JobId.Value;
+        context.ServiceId = runMessage.ServiceId.Value;
+        context.SystemId = runMessage.SystemId.Value;
     }
 
     /// <summary>
