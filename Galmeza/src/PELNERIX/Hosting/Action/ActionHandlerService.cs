@@ -555,7 +555,7 @@ public class ActionHandlerService : IConnectorService
     /// Builds the handler's input from the queued action. Codes and version come from the
     /// registered path, and the partner system comes from the queued action.
     /// </summary>
-    private ActionInstance ToActionInstance(QueuedAction action, ActionPath dataObjectPointer)
+    private ActionInstance ToActionInstance(QueuedAction action, ActionPath actionPath)
     {
         return new ActionInstance
         {
@@ -564,14 +564,14 @@ public class ActionHandlerService : IConnectorService
             SubscriberId = _hostContext.GetSubscriber().Id,
             DataObjectAction = new DataObjectAction
             {
-                UrlPart = dataObjectPointer.ActionCode,
+                UrlPart = actionPath.ActionCode,
                 DataObject = new DataObject
                 {
-                    UrlPart = dataObjectPointer.DataObjectCode,
+                    UrlPart = actionPath.DataObjectCode,
                     SystemInterface = new SystemInterface.SystemInterface
                     {
-                        Code = dataObjectPointer.SystemInterfaceCode,
-                        Version = dataObjectPointer.SystemInterfaceVersion,
+                        Code = actionPath.SystemInterfaceCode,
+                        Version = actionPath.SystemInterfaceVersion,
                         PartnerSystem = action.PartnerSystem
                     }
                 }
