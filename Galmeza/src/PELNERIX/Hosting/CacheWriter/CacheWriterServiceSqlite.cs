@@ -302,7 +302,7 @@ namespace PELNERIX.Hosting.CacheWriter
 
                 await UpdateModifiedByIfNecessary(readerInfo, config, cacheResultHadFailures, dataReaderBase, cancellationToken);
             }
-            catch (SqliteException e) when (e.SqliteErrorCode == 11)
+            catch (SqliteException e) when (e.SqliteErrorCode == SQLitePCL.raw.SQLITE_CORRUPT)
             {
                 _logger.LogCritical(e, "Change detection db is corrupted on the data reader for data object {DataObjectPath}", readerInfo.DataObjectPath);
                 if (fixSqlCorruptionIfHappens)
@@ -326,12 +326,12 @@ namespace PELNERIX.Hosting.CacheWriter
                     _logger.LogCritical(e, "Change detection DB is corrupted on the data reader for data object {DataObjectPath}; will not attempt corruption fix", readerInfo.DataObjectPath);
                 }
             }
-            catch (SqliteException e) when (e.SqliteErrorCode == 5)
+            catch (SqliteException e) when (e.SqliteErrorCode == SQLitePCL.raw.SQLITE_BUSY)
             {
                 _telemetryClient.SendTelemetryMetric(OverlappingSqliteUseMetricName, _hostContext, readerInfo);
                 _logger.LogWarning("There is already an instance of data reader {DataObjectPath} running with change detection enabled, skipping this data reader", readerInfo.DataObjectPath);
             }
-            catch (SqliteException e) when (e.SqliteErrorCode == 19)
+            catch (SqliteException e) when (e.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
             {
                 _logger.LogError("Skipping data reader {DataObjectPath} due to a constraint violation. This is likely due to a duplicate key in the record set", readerInfo.DataObjectPath);
             }
@@ -601,7 +601,7 @@ namespace PELNERIX.Hosting.CacheWriter
                 }
                 catch (SqliteException ex)
                 {
-                    if (ex.SqliteErrorCode == 19)
+                    if (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
                     {
                         _logger.LogError("Unable to update change detector transaction, a duplicate object was found. This means that 2 or more objects have the same key in the record set");
                     }
