@@ -300,7 +300,7 @@ namespace PELNERIX.Hosting.CacheWriter
                     cacheResultHadFailures = await SyncWithChangeDetection(data, readerInfo, cancellationToken: cancellationToken).ConfigureAwait(false);
                 }
 
-                await UpdateModifiedByIfNecessary(readerInfo, config, cacheResultHadFailures, dataReaderBase, cancellationToken);
+                await UpdateModifiedSinceIfNecessary(readerInfo, config, cacheResultHadFailures, dataReaderBase, cancellationToken);
             }
             catch (SqliteException e) when (e.SqliteErrorCode == SQLitePCL.raw.SQLITE_CORRUPT)
             {
@@ -345,7 +345,7 @@ namespace PELNERIX.Hosting.CacheWriter
             }
         }
 
-        private async Task UpdateModifiedByIfNecessary(DataReaderInfo readerInfo, ICacheWriterObjectConfig config, bool resultHadFailures, IDataReaderBase dataReader, CancellationToken cancellationToken = default)
+        private async Task UpdateModifiedSinceIfNecessary(DataReaderInfo readerInfo, ICacheWriterObjectConfig config, bool resultHadFailures, IDataReaderBase dataReader, CancellationToken cancellationToken = default)
         {
             // The checkpoint only moves forward when modified-since is enabled and no record
             // failed. Otherwise failed records would be missed by the next incremental pull.
