@@ -43,14 +43,13 @@ namespace PELNERIX.Hosting.Client.PortalApi
             var response = await _httpClient.PostAsync($"api/ServiceRunnerJobLogs/Create/{serviceConfigurationId}", null, cancellationToken).ConfigureAwait(false);
             // RawContent is read after the JSON parse. It can come back already consumed, so treat
             // it as reliable only when Data is null.
-            var result = new WrappedHttpResponse<ServiceRunMessage>()
+            return new WrappedHttpResponse<ServiceRunMessage>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<ServiceRunMessage>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -61,7 +60,7 @@ namespace PELNERIX.Hosting.Client.PortalApi
         public async Task<WrappedHttpResponse<ServiceRunRequest>> GetServiceRunRequest(Guid jobId, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/ServiceRunnerJobLogs/ByJobId/{jobId}", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<ServiceRunRequest>()
+            return new WrappedHttpResponse<ServiceRunRequest>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
@@ -71,7 +70,6 @@ namespace PELNERIX.Hosting.Client.PortalApi
                 }, cancellationToken: cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -81,14 +79,13 @@ namespace PELNERIX.Hosting.Client.PortalApi
         public async Task<WrappedHttpResponse<SystemConfig>> GetSystemConfiguration(int subscriberId, int systemId, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/Systems/{systemId}/Configuration?orgId={subscriberId}", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<SystemConfig>()
+            return new WrappedHttpResponse<SystemConfig>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<SystemConfig>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -98,14 +95,13 @@ namespace PELNERIX.Hosting.Client.PortalApi
         public async Task<WrappedHttpResponse<T>> GetSystemConfiguration<T>(int subscriberId, string systemName, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/Systems/Configuration?orgId={subscriberId}&systemName={Uri.EscapeDataString(systemName)}", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<T>()
+            return new WrappedHttpResponse<T>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<T>(cancellationToken).ConfigureAwait(false) : default,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -114,14 +110,13 @@ namespace PELNERIX.Hosting.Client.PortalApi
         public async Task<WrappedHttpResponse<T>> GetSystemConfiguration<T>(Guid subscriberKey, string systemName, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/Systems/Configuration/bykey?orgKey={subscriberKey}&systemName={Uri.EscapeDataString(systemName)}", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<T>()
+            return new WrappedHttpResponse<T>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<T>(cancellationToken).ConfigureAwait(false) : default,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -130,41 +125,38 @@ namespace PELNERIX.Hosting.Client.PortalApi
         public async Task<WrappedHttpResponse<SystemModel>> GetSystem(Guid systemKey, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/Systems/byKey/{systemKey}", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<SystemModel>()
+            return new WrappedHttpResponse<SystemModel>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<SystemModel>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         public async Task<WrappedHttpResponse<SystemModel>> GetSystem(int systemId, CancellationToken cancellationToken = default)
         {
             // The show=true query flag is sent only on the id lookup, not on the key lookup.
             var response = await _httpClient.GetAsync($"api/Systems/{systemId}?show=true", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<SystemModel>()
+            return new WrappedHttpResponse<SystemModel>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<SystemModel>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         public async Task<WrappedHttpResponse<Service>> GetService(int serviceId, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/Services/Find/{serviceId}", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<Service>()
+            return new WrappedHttpResponse<Service>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<Service>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -174,27 +166,25 @@ namespace PELNERIX.Hosting.Client.PortalApi
         public async Task<WrappedHttpResponse<Service[]>> GetAppServices(int systemId, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/Services/Get?systemId={systemId}", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<Service[]>()
+            return new WrappedHttpResponse<Service[]>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<Service[]>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         public async Task<WrappedHttpResponse<ServiceConfig>> GetServiceConfig(int serviceConfigId, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/ServiceConfigurations/{serviceConfigId}", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<ServiceConfig>()
+            return new WrappedHttpResponse<ServiceConfig>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<ServiceConfig>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -203,14 +193,13 @@ namespace PELNERIX.Hosting.Client.PortalApi
         public async Task<WrappedHttpResponse<ServiceConfigDetailedResponse[]>> GetServiceConfigs(int subscriberId, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/ServiceConfigurations?OrganizationId={subscriberId}", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<ServiceConfigDetailedResponse[]>()
+            return new WrappedHttpResponse<ServiceConfigDetailedResponse[]>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<ServiceConfigDetailedResponse[]>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -222,14 +211,13 @@ namespace PELNERIX.Hosting.Client.PortalApi
             var response = await _httpClient.PostAsJsonAsync($"api/ServiceConfigurations", serviceConfigurationRequest, cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
-                var errorResult = new WrappedHttpResponse<ServiceConfig>()
+                return new WrappedHttpResponse<ServiceConfig>()
                 {
                     StatusCode = (int)response.StatusCode,
                     Successful = response.IsSuccessStatusCode,
                     Data = null,
                     RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
                 };
-                return errorResult;
             }
             // This read passes no ConfigureAwait(false), unlike the other awaits in this class.
             var serviceConfigResult = await response.Content.ReadFromJsonAsync<ServiceConfig>(cancellationToken);
@@ -241,14 +229,13 @@ namespace PELNERIX.Hosting.Client.PortalApi
                 // object mirrors what the caller sent.
                 serviceConfigResult.Description = serviceConfigurationRequest.Description;
             }
-            var result = new WrappedHttpResponse<ServiceConfig>()
+            return new WrappedHttpResponse<ServiceConfig>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = serviceConfigResult,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -285,14 +272,13 @@ namespace PELNERIX.Hosting.Client.PortalApi
         public async Task<WrappedHttpResponse<Subscriber>> GetSubscriber(int subscriberId, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/Organizations/{subscriberId}/Light", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<Subscriber>()
+            return new WrappedHttpResponse<Subscriber>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<Subscriber>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -301,27 +287,25 @@ namespace PELNERIX.Hosting.Client.PortalApi
         public async Task<WrappedHttpResponse<Subscriber>> GetSubscriber(Guid subscriberKey, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/Organizations/bykey/{subscriberKey}/Light", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<Subscriber>()
+            return new WrappedHttpResponse<Subscriber>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<Subscriber>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         public async Task<WrappedHttpResponse<ScheduleInfoResponse>> GetServiceSequenceScheduleJobLog(int serviceScheduleJobLogId, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.GetAsync($"api/ServiceSequenceJobLogs/{serviceScheduleJobLogId}", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<ScheduleInfoResponse>()
+            return new WrappedHttpResponse<ScheduleInfoResponse>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<ScheduleInfoResponse>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -370,27 +354,25 @@ namespace PELNERIX.Hosting.Client.PortalApi
             var response = await _httpClient.PostAsync($"api/Upload?organizationId={subscriberId}", content, cancellationToken).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
-                var errorResult = new WrappedHttpResponse<LegacyFileUploadResponse>()
+                return new WrappedHttpResponse<LegacyFileUploadResponse>()
                 {
                     StatusCode = (int)response.StatusCode,
                     Successful = response.IsSuccessStatusCode,
                     Data = null,
                     RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
                 };
-                return errorResult;
             }
 
             // The server answers with an array. Only the first entry is kept, and an empty array
             // gives null Data while Successful remains true.
             var legacyFileUploadResult = await response.Content.ReadFromJsonAsync<LegacyFileUploadResponse[]>(cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<LegacyFileUploadResponse>()
+            return new WrappedHttpResponse<LegacyFileUploadResponse>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = legacyFileUploadResult?.FirstOrDefault(),
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -406,14 +388,13 @@ namespace PELNERIX.Hosting.Client.PortalApi
             // appName is inserted into the query without escaping, so names containing & or =
             // would alter the query.
             var response = await _httpClient.GetAsync($"api/OAuth/SystemCredentials?SubscriberId={subscriberId}&ProviderName={appName}", cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<OAuthSystemCredentialResponse>()
+            return new WrappedHttpResponse<OAuthSystemCredentialResponse>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<OAuthSystemCredentialResponse>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
@@ -422,14 +403,13 @@ namespace PELNERIX.Hosting.Client.PortalApi
         public async Task<WrappedHttpResponse<OAuthSystemCredentialResponse>> CreateOAuthSystemCredential(CreateOAuthSystemCredentialRequest request, CancellationToken cancellationToken = default)
         {
             var response = await _httpClient.PostAsJsonAsync($"api/OAuth/SystemCredentials/Create", request, cancellationToken).ConfigureAwait(false);
-            var result = new WrappedHttpResponse<OAuthSystemCredentialResponse>()
+            return new WrappedHttpResponse<OAuthSystemCredentialResponse>()
             {
                 StatusCode = (int)response.StatusCode,
                 Successful = response.IsSuccessStatusCode,
                 Data = response.IsSuccessStatusCode ? await response.Content.ReadFromJsonAsync<OAuthSystemCredentialResponse>(cancellationToken).ConfigureAwait(false) : null,
                 RawContent = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false)
             };
-            return result;
         }
 
         /// <summary>
