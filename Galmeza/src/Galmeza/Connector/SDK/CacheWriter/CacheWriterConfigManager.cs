@@ -105,7 +105,7 @@ public class CacheWriterConfigManager : ICacheWriterConfigManager
 		return null;
 	}
 
-	private (DateTime? modifiedSinceDate, string pointer) GetModifiedSinceDateFromServiceConfig(string[] modifiedSinceDataPath, IDataReaderBase dataReader, ICacheWriterObjectConfig config)
+	private (DateTime? modifiedSinceDate, string pointer) GetModifiedSinceDateFromServiceConfig(string[] modifiedSinceDateConfigPath, IDataReaderBase dataReader, ICacheWriterObjectConfig config)
 	{
 		// Incremental readers take the checkpoint from the object configuration and ignore the
 		// JSON path.
@@ -123,7 +123,7 @@ public class CacheWriterConfigManager : ICacheWriterConfigManager
 			return (null, pointer);
 		}
 
-		if (modifiedSinceDataPath is not { Length: > 0 })
+		if (modifiedSinceDateConfigPath is not { Length: > 0 })
 		{
 			_logger.LogWarning("IModifiedSinceCacheWriteConfig is used but no path to the property was provided. ");
 			return (null, null);
@@ -134,11 +134,11 @@ public class CacheWriterConfigManager : ICacheWriterConfigManager
 		InitialServiceConfig ??= JsonDocument.Parse(_hostContext.GetServiceConfig().Configuration);
 
 		var jsonElement = InitialServiceConfig.RootElement;
-		foreach (var property in modifiedSinceDataPath)
+		foreach (var property in modifiedSinceDateConfigPath)
 		{
 			if (!jsonElement.TryGetProperty(property, out jsonElement))
 			{
-				_logger.LogWarning("The modified since path for the properties {modifiedSincePath} could not be found", string.Join(',', modifiedSinceDataPath ?? []));
+				_logger.LogWarning("The modified since path for the properties {modifiedSincePath} could not be found", string.Join(',', modifiedSinceDateConfigPath ?? []));
 				return (null, null);
 			}
 		}
